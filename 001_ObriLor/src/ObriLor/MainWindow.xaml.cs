@@ -1,5 +1,3 @@
-using Moah;
-using MonoTorrent;
 using NetFwTypeLib;
 using DralaFen.SimpleDlna.Server;
 using DralaFen.SimpleDlna.Utilities;
@@ -213,7 +211,7 @@ namespace ObriLor
             var start = loadMoviesTitles.ContinueWith((x) =>
             {
                 FileSystemHandler.CreateFolders();
-                global::MonoTorrent.TorrentClient.StartClient();
+                LibTorrent.Instance.StartClient();
                 ReloadMoviesFromTable();
                 // startDb has finished by the time this continuation runs, so this Wait returns at
                 // once.
@@ -1389,7 +1387,7 @@ namespace ObriLor
                         gridPlaylist.Background = new ImageBrush(new BitmapImage(new Uri(image1url, UriKind.Absolute)));                    
                     }
                     //combo stuff
-                    listSources.SelectedIndex = 4;
+                    listSources.SelectedIndex = 3;
                     // Called directly with a null argument, because setting SelectedIndex in code
                     // does not raise DropDownClosed, and the source list must be set first.
                     this.listSource_SelectionChanged(listSources, null);

@@ -5,7 +5,7 @@ using HtmlAgilityPack;
 using Newtonsoft.Json;
 using RestSharp;
 using System.Net;
-using TVble.Settings;
+using ObriLor.Settings;
 using OpenSubtitlesDotNET;
 using System.Windows;
 

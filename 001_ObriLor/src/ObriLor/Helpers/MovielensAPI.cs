@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Specialized;
 using HtmlAgilityPack;
 using System.Windows;
-using TVble.Settings;
+using ObriLor.Settings;
 
 
 namespace ObriLor.Helpers

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RestSharp;
 using System.Net;
-using TVble.Settings;
+using ObriLor.Settings;
 
 namespace ObriLor.Helpers
 {

@@ -9,14 +9,10 @@ namespace ObriLor.Helpers
     using System.Windows.Controls;
 
     using RestSharp;
-    using RestSharp.Contrib;
+    using System.Web;
 
-    using TVble.Plugins.Data;
-    using TVble.Plugins.Data.Implementations;
     using ObriLor.Torrents;
 
-    using TVbleModel;
-    using TVbleModel.Models.View;
 
     public class SourceManager
     {

@@ -1,10 +1,8 @@
-using Logos.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Trackerbird.Tracker;
-using TVCodeFirst;
 using System.Windows.Media.Effects;
 using MediaWebAPIs;
 using ObriLor.Helpers;
@@ -250,7 +248,7 @@ namespace ObriLor.Helpers
         public static List<TheMovieDbInfo> GetMoviesBySourceAndTypes(SourceType source, int listType)
         {
             //Rotten
-            if (source == SourceType.Rotten)
+            if (source == SourceType.RottenTomatoes)
             {
                 // Starts as an empty list, so an index outside 0..7 projects to an empty result
                 // instead of failing on null.

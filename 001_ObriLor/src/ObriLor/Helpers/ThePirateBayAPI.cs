@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using RestSharp;
-using TVble.Settings;
+using ObriLor.Settings;
 
 namespace ObriLor.Helpers
 {

@@ -7,7 +7,7 @@ using log4net;
 using DralaFen.SimpleDlna.FileMediaServer;
 using DralaFen.SimpleDlna.Server;
 using ObriLor.Helpers;
-using TVble.Settings;
+using ObriLor.Settings;
 using ObriLor.Torrents;
 using TorrentDLNA.Signal;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DralaFen.SimpleDlna.Utilities;
-using TVble.Settings;
+using ObriLor.Settings;
 using ObriLor.Torrents;
 using TorrentDLNA.Server;
 

@@ -3,8 +3,6 @@ using DralaFen.SimpleDlna.Server;
 using System;
 using TorrentDLNA.Server;
 using ObriLor.Helpers;
-using TorrentDLNA.Services;
-using TVble.Downloader;
 using System.Linq;
 using System.Timers;
 using System.Collections.Concurrent;
