@@ -327,8 +327,9 @@ namespace ObriLor.Helpers
                 foreach (String folder in folders)
                 {
                     var name = Path.GetFileName(folder);
-                    // A folder is kept only when its name equals a torrent name exactly.
-                    if (movies.Where(n => n.Name == name).Count() == 0 && Directory.Exists(folder))
+                    // A folder is kept when its name equals a torrent name, or the name without
+                    // extension that a single-file torrent's folder has.
+                    if (movies.Where(n => n.Name == name || (n.Files.Count == 1 && Path.GetFileNameWithoutExtension(n.Name) == name)).Count() == 0 && Directory.Exists(folder))
                     { 
 
                         logger.Info("Deleting old folder: " + folder);

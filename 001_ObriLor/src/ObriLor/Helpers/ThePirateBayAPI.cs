@@ -95,7 +95,7 @@ namespace ObriLor.Helpers
 
         public TPBInfo SearchSingleMovie(string query)
         {
-            var result = GetGeneric("/search?id=" + query + "&top=1");
+            var result = GetGeneric("/search?id=" + query + "&top=20");
             // Null when nothing matched or everything was filtered out.
             return result.FirstOrDefault();
         }

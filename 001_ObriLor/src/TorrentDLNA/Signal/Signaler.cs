@@ -110,7 +110,7 @@ namespace TorrentDLNA.Signal
             string trimmedMovieFilePath = filename.Substring(moviesFolder.Length + 1);
 
             // if file lies directly in the movies folder use its name, otherwise take its top folder
-            if (trimmedMovieFilePath.Replace("\\", "") == movieFilename)
+            if (trimmedMovieFilePath.Replace(Path.DirectorySeparatorChar.ToString(), "") == movieFilename)
             {
                 torrentFolderOrFile = movieFilename;
             }
@@ -118,7 +118,7 @@ namespace TorrentDLNA.Signal
             {
                 // With a movies folder of C:\Movies and the file C:\Movies\Foo\cd1\Foo.mkv, the
                 // trimmed path is Foo\cd1\Foo.mkv and the key part is Foo.
-                torrentFolderOrFile = trimmedMovieFilePath.Substring(0, trimmedMovieFilePath.IndexOf("\\"));
+                torrentFolderOrFile = trimmedMovieFilePath.Substring(0, trimmedMovieFilePath.IndexOf(Path.DirectorySeparatorChar));
             }
 
             // if the folder or file has an extension, trim it off
