@@ -33,10 +33,11 @@ namespace WebServices
 				.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		/// <summary>True when every word of the query is a word of the text.</summary>
+		/// <summary>True when every word of the query begins a word of the text ("q orb" matches "Quiet Orbit").</summary>
 		public static bool Matches(string text, string query) {
 			var words = Words(query);
-			return words.Length > 0 && words.All(Words(text).Contains);
+			var textWords = Words(text);
+			return words.Length > 0 && words.All(w => textWords.Any(t => t.StartsWith(w, StringComparison.Ordinal)));
 		}
 	}
 

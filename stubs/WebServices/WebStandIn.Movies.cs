@@ -1,7 +1,8 @@
 // Stand-in for the film services ObriLor calls: the movie database's v3 API (api.themoviedb.org), the review
 // service (api.rottentomatoes.com), Trakt (api-v2launch.trakt.tv), the IMDB suggestions (sg.media-imdb.com),
 // the review site's chart pages (www.metacritic.com), the torrent search (www.mediasearch.example) and the
-// image hosts. Every answer is worked out from the request and the catalogue.
+// image hosts (image.tmdb.org, posters.reviews.example, images.trakt.example, images.example). Every answer
+// is worked out from the request and the catalogue.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -31,6 +32,8 @@ namespace WebServices
 			Register("www.mediasearch.example", TorrentSearch);
 			foreach (var host in new[] { TmdbImages, ReviewImages, TraktImages })
 				Register(new Uri(host).Host, Image);
+			// The program's own icons (ActionFolder's Fail.jpg).
+			Register("images.example", r => r.Url.AbsolutePath.EndsWith(".jpg") ? StandInReply.Bytes(Picture(r.Url.AbsolutePath), "image/jpeg") : StandInReply.NotFound());
 		}
 
 		static StandInReply Reply(int status, object value) {
@@ -182,7 +185,7 @@ namespace WebServices
 			case "shows/popular":
 				return StandInReply.Json(Catalogue.Shows.OrderByDescending(s => s.Rating).Select(TraktShow));
 			case "search":
-				// A show matches when the query holds all its title's words, or its title all the query's.
+				// A show matches when each word of its title begins a word of the query, or the other way round.
 				var query = r.Query["query"];
 				return StandInReply.Json(Catalogue.Shows.Where(s => r.Query["type"] == "show" && (Catalogue.Matches(query, s.Title) || Catalogue.Matches(s.Title, query)))
 					.Select(s => new { type = "show", score = 10.0 * Catalogue.Words(s.Title).Length / Catalogue.Words(query).Length, show = TraktShow(s) }));

@@ -312,6 +312,7 @@ namespace ObriLor.Tests
             }
             finally
             {
+                RegistryHandler.RegisterInStartup(false);
                 Registry.CurrentUser.DeleteSubKeyTree(magnet, false);
             }
         }

@@ -67,6 +67,7 @@ namespace ObriLor.Tests
             var activate = LicenseHelper.ActivateLicense("user", "pass", "tx");
             Assert.False(activate.Item1);
             Assert.StartsWith("Failed activating license", activate.Item2);
+            Assert.EndsWith("No licence is granted", activate.Item2);
             Assert.Null(LicenceValue());
 
             using (var rk = Registry.CurrentUser.CreateSubKey(Key))
@@ -132,6 +133,7 @@ namespace ObriLor.Tests
         {
             File.Delete(ProgramFile + ".old");
             File.Delete("obrilor.updated.exe");
+            File.Delete("installer.log");
             foreach (var p in Directory.GetFiles(Path.GetDirectoryName(ProgramFile), "*.patch"))
                 File.Delete(p);
         }
@@ -175,7 +177,6 @@ namespace ObriLor.Tests
             finally
             {
                 RemoveUpdateFiles();
-                File.Delete("installer.log");
             }
         }
 

@@ -46,7 +46,7 @@ namespace ObriLor.Tests
             // subtitles.log is put back as it was
             if (logLength < 0)
                 File.Delete(log);
-            else if (File.Exists(log))
+            else if (File.Exists(log) && new FileInfo(log).Length > logLength)
                 using (var f = File.OpenWrite(log)) f.SetLength(logLength);
         }
 
@@ -83,6 +83,11 @@ namespace ObriLor.Tests
 
         static string Run(string exe, string args)
         {
+            return Encoding.ASCII.GetString(Output(exe, args)).Trim();
+        }
+
+        static byte[] Output(string exe, string args)
+        {
             var info = new ProcessStartInfo(exe, "-v error " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(info))
             {
@@ -90,14 +95,14 @@ namespace ObriLor.Tests
                 p.StandardOutput.BaseStream.CopyTo(output);
                 p.WaitForExit();
                 Assert.Equal(0, p.ExitCode);
-                return Encoding.ASCII.GetString(output.ToArray()).Trim();
+                return output.ToArray();
             }
         }
 
         /// <summary>The brightest grey level of the picture at one second.</summary>
         static int Brightest(string video)
         {
-            return Run("ffmpeg", "-ss 1 -i \"" + video + "\" -frames:v 1 -f rawvideo -pix_fmt gray -").Max(c => (int)c);
+            return Output("ffmpeg", "-ss 1 -i \"" + video + "\" -frames:v 1 -f rawvideo -pix_fmt gray -").Max();
         }
 
         static double Duration(string video)
@@ -157,7 +162,7 @@ namespace ObriLor.Tests
         public void SearchedSubtitleThatIsPickedIsSavedBesideTheFilm()
         {
             const string name = "The.Iron.Harbor.2019.720p.WEB-DL";
-            var torrent = Torrent(name, "The Iron Harbor", new[] { "sample.mp4", name + ".mp4" });
+            var torrent = Torrent(name, "The Iron Harbor", new[] { "sample.mp4", name + ".mp4" }, name + ".mp4");
             torrent.Files[0].size = 10;
             File.WriteAllText(InFolder(name, name + ".srt"), "old");
 
@@ -234,7 +239,7 @@ namespace ObriLor.Tests
             Assert.Contains("Couldn't find SRT file for movie, cannot burn subtitles: " + InFolder("Two.Parts", "nosrt.mp4"), steps);
 
             File.WriteAllText(InFolder("Two.Parts", "nosrt.srt"), "1\n00:00:00,000 --> 00:00:01,000\nHI\n");
-            torrent.MovieInfo.title = "../../../Escaped";
+            torrent.MovieInfo.title = "../../../../Escaped";
             AddSubtitles(torrent, true);
             Assert.Contains("Subtitle file path is outside the movies folder", LogSinceStart());
             Assert.Equal(new[] { "nosrt.mp4", "nosrt.srt" }, Directory.GetFiles(InFolder("Two.Parts", "")).Select(Path.GetFileName).OrderBy(f => f));
@@ -257,45 +262,56 @@ namespace ObriLor.Tests
             File.Delete(trailer);
 
             // The video service cannot be reached here: a proxy on loopback sees the download's
-            // tunnel request and refuses it.
+            // tunnel requests and refuses them.
             var proxy = WebRequest.DefaultWebProxy;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            var requests = new List<string>();
             try
             {
                 Assert.True(YouTube.Instance.StartDownloadYouTubeTrailer(torrent));
                 // on its way
                 Assert.False(YouTube.Instance.StartDownloadYouTubeTrailer(torrent));
-                Assert.StartsWith("CONNECT www.youtube.com:443 ", Refuse(listener));
 
+                var refuse = Task.Run(() => Refuse(listener, requests));
                 // the failed download leaves nothing, so it can start again
                 bool again = false;
                 for (int i = 0; i < 100 && !(again = YouTube.Instance.StartDownloadYouTubeTrailer(torrent)); i++)
                     Thread.Sleep(100);
                 Assert.True(again);
-                Refuse(listener);
+                listener.Stop();
+                refuse.Wait(5000);
             }
             finally
             {
                 listener.Stop();
                 WebRequest.DefaultWebProxy = proxy;
             }
-            Thread.Sleep(500);
-            Assert.Equal(new string[0], Directory.GetFiles(InFolder(torrent.Name, "")));
+            Thread.Sleep(1000);
+            Assert.NotEmpty(requests);
+            Assert.All(requests, r => Assert.StartsWith("CONNECT www.youtube.com:443 ", r));
+            Assert.Empty(Directory.GetFiles(InFolder(torrent.Name, "")));
         }
 
-        static string Refuse(TcpListener listener)
+        static void Refuse(TcpListener listener, List<string> requests)
         {
-            var accept = listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(20000));
-            using (var client = accept.Result)
+            try
             {
-                var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
-                var line = reader.ReadLine();
-                var reply = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n");
-                client.GetStream().Write(reply, 0, reply.Length);
-                return line;
+                while (true)
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var line = new StreamReader(client.GetStream(), Encoding.ASCII).ReadLine();
+                        lock (requests) requests.Add(line);
+                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n");
+                        client.GetStream().Write(reply, 0, reply.Length);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // the listener was stopped
             }
         }
     }

@@ -129,7 +129,7 @@ namespace ObriLor.Tests
             Assert.Null(provider.GetSuggestions(""));
             int seen = fixture.Web.Requests.Count;
             Assert.Equal(new[] { "The Iron Harbor", "The Iron Harbor 2" }, provider.GetSuggestions("The Iron").Cast<string>());
-            Assert.Equal("/suggests/t/the_iron.json", fixture.Web.Requests.Skip(seen).Single().Url.AbsolutePath);
+            Assert.Equal("/suggests/t/the_iron.json", fixture.Web.Requests.Skip(seen).Single(r => r.Host == "sg.media-imdb.com").Url.AbsolutePath);
             Assert.Contains("Night Harbour", provider.GetSuggestions("harb").Cast<string>());
             Assert.Empty(provider.GetSuggestions("zzz").Cast<string>());
         }

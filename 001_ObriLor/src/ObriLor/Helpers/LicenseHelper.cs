@@ -106,7 +106,7 @@ namespace ObriLor.Helpers
          try
          {
 
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TVble\", true);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TVble", true);
             if (rk == null)
                 return new Tuple<bool, string>(false, "License not correctly installed please contact vendor to obtain a license");
 
@@ -154,7 +154,7 @@ namespace ObriLor.Helpers
            try
            {
 
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TVble\", true);
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TVble", true);
             if (rk == null)
                 return new Tuple<bool, string>(false, "License not correctly installed please contact vendor to obtain a license");
 

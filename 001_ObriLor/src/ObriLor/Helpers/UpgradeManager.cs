@@ -66,7 +66,7 @@ namespace ObriLor.Helpers
             
             WebClient wc = new WebClient();
             wc.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(client_DownloadPatchCompleted);
-            wc.DownloadFileAsync(new Uri("http://www.updates.example/admin/patch?vesion=" + CurrentVersion), CurrentVersion + "-latest.patch");
+            wc.DownloadFileAsync(new Uri("http://www.updates.example/admin/patch?version=" + CurrentVersion), Path.Combine(Path.GetDirectoryName(CurrentExe), CurrentVersion + "-latest.patch"));
 
         }
         void client_DownloadPatchCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)

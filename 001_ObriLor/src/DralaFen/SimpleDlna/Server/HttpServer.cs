@@ -83,6 +83,9 @@ namespace DralaFen.SimpleDlna.Server
 			running = false;
 			ssdp.Dispose();
 			listener.Stop();
+			foreach (var disposable in Mounts.Select(m => m.Server).OfType<IDisposable>()) {
+				disposable.Dispose();
+			}
 			Info("Server stopped");
 		}
 

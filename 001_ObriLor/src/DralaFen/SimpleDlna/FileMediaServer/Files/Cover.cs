@@ -25,13 +25,13 @@ namespace DralaFen.SimpleDlna.FileMediaServer.Files
 		public Cover(string url)
 		{
 			this.url = url;
-			Title = System.IO.Path.GetFileName(new Uri(url).AbsolutePath);
+			Title = url;
 		}
 
 		public string Id { get; set; }
 		public string Title { get; private set; }
 		public DlnaMediaTypes MediaType { get { return DlnaMediaTypes.Image; } }
-		public DlnaMime Type { get { return Title.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? DlnaMime.PNG : DlnaMime.JPEG; } }
+		public DlnaMime Type { get { return (Title ?? "").EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? DlnaMime.PNG : DlnaMime.JPEG; } }
 		public string PN { get { return DlnaMaps.PN[Type]; } }
 
 		public IHeaders Properties

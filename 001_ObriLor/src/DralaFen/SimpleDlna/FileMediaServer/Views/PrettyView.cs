@@ -45,8 +45,9 @@ namespace DralaFen.SimpleDlna.FileMediaServer.Views
     }
 
     /// <summary>
-    /// Matches the last path segment against each torrent name and skips torrents whose Files is
-    /// null. With no match it returns the segment itself, e.g. "C:\dl\Foo" gives "Foo".
+    /// Matches the last path segment against each torrent name (a single-file torrent's folder is
+    /// its name without the extension) and skips torrents whose Files is null. With no match it
+    /// returns the segment itself, e.g. "C:\dl\Foo" gives "Foo".
     /// </summary>
     private static string GetMovieTitleFromFolderName(string fullpath, System.ComponentModel.BindingList<TorrentStatus> movies)
     {
@@ -56,7 +57,7 @@ namespace DralaFen.SimpleDlna.FileMediaServer.Views
             if (m.Files != null)
             {                
                 s = Path.GetFileName(fullpath);
-                if (m.Name == s)
+                if (m.Name == s || m.Files.Count == 1 && Path.GetFileNameWithoutExtension(m.Name) == s)
                 {
                     return m.MovieInfo.title;
                 }

@@ -48,10 +48,9 @@ namespace ObriLor.DLNAlib.FSServer.Folders
                 {
                     throw new Exception("couldn't find movie by id " + split[2]);
                 }
-                // A cached movie with info also returns the fail cover, registered again under the
-                // same "failicon" key.
-                var mC2 = new Files.MovieCover("http://images.example/Fail.jpg", "failicon");
-                Program.dlnaFileServer.AddFileToServerList("failicon", mC2);
+                // A cached movie with info gets its poster as cover, registered under the action's id.
+                var mC2 = new Files.MovieCover(m.poster_path, id);
+                Program.dlnaFileServer.AddFileToServerList(id, mC2);
                 return mC2;
 
             }
