@@ -37,7 +37,8 @@ namespace LibTorrentEngine
 				Console.Error.WriteLine("cannot listen on localhost:8080: " + e.Message);
 				return 1;
 			}
-			Console.WriteLine("engine listening on localhost:8080");
+			// Nothing is written to standard output: LibTorrent redirects it and keeps no reader, so a write
+			// could fail once that pipe is closed.
 			while (true) {
 				var ctx = listener.GetContext();
 				var raw = ctx.Request.RawUrl;

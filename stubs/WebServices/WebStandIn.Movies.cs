@@ -85,7 +85,7 @@ namespace WebServices
 				return StandInReply.Json(new {
 					movie_results = films.Where(f => f.Imdb == path[2]).Select(Summary),
 					person_results = new object[0],
-					tv_results = Catalogue.Shows.Where(s => s.Imdb == path[2]).Select(s => new { id = s.Id, name = s.Title, original_name = s.Title, first_air_date = s.Year + "-01-01", overview = s.Overview, poster_path = "/poster-" + s.Id + ".jpg" }),
+					tv_results = Catalogue.Shows.Where(s => s.Imdb == path[2]).Select(s => new { id = s.Id, name = s.Title, original_name = s.Title, first_air_date = s.Year + "-01-01", overview = s.Overview, poster_path = "/poster-" + s.Id + ".jpg", backdrop_path = "/backdrop-" + s.Id + ".jpg" }),
 					tv_episode_results = new object[0],
 					tv_season_results = new object[0]
 				});

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/datagrid", "Xceed.Wpf.DataGrid")]
@@ -43,6 +44,12 @@ namespace Xceed.Wpf.DataGrid
 	{
 		readonly Dictionary<string, Cell> cells = new Dictionary<string, Cell>();
 		public IDictionary<string, Cell> Cells { get { return cells; } }
+
+		// A click anywhere in the row, on a button of a cell too, selects the row first.
+		protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e) {
+			IsSelected = true;
+			base.OnPreviewMouseLeftButtonDown(e);
+		}
 	}
 
 	public class DataRow : Row
@@ -51,8 +58,30 @@ namespace Xceed.Wpf.DataGrid
 
 	public class DataGridControl : ListBox
 	{
+		readonly List<Column> createdColumns = new List<Column>();
 		public ObservableCollection<Column> Columns { get; } = new ObservableCollection<Column>();
 		public bool ReadOnly { get; set; }
+
+		// Besides the declared columns, a column for each property of the items, as the Xceed grid creates by default.
+		protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue) {
+			foreach (var column in createdColumns)
+				Columns.Remove(column);
+			createdColumns.Clear();
+			var source = newValue is ICollectionView ? ((ICollectionView)newValue).SourceCollection : newValue;
+			var itemType = source == null ? null : source.GetType().GetInterfaces()
+				.Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+				.Select(i => i.GetGenericArguments()[0]).FirstOrDefault();
+			if (itemType != null) {
+				foreach (var property in itemType.GetProperties().Where(p => p.GetIndexParameters().Length == 0)) {
+					if (Columns.Any(c => c.FieldName == property.Name))
+						continue;
+					var column = new Column { FieldName = property.Name, Title = property.Name };
+					createdColumns.Add(column);
+					Columns.Add(column);
+				}
+			}
+			base.OnItemsSourceChanged(oldValue, newValue);
+		}
 
 		public DependencyObject GetContainerFromItem(object item) {
 			return ItemContainerGenerator.ContainerFromItem(item);
@@ -70,8 +99,12 @@ namespace Xceed.Wpf.DataGrid
 			base.PrepareContainerForItemOverride(element, item);
 			var row = (Row)element;
 			var panel = new StackPanel { Orientation = Orientation.Horizontal };
+			row.Cells.Clear();
 			foreach (var column in Columns) {
+				// A declared cell template gets the row's item; other cells show the column's property.
 				var cell = new Cell { Content = item, ContentTemplate = column.CellContentTemplate };
+				if (column.CellContentTemplate == null)
+					cell.SetBinding(ContentControl.ContentProperty, new Binding(column.FieldName) { Source = item, Mode = BindingMode.OneWay });
 				row.Cells[column.FieldName] = cell;
 				panel.Children.Add(cell);
 			}

@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using ObriLor.Helpers;
 using ObriLor.Settings;
@@ -45,11 +44,7 @@ namespace ObriLor.Tests
         public void Dispose()
         {
             Program.StopServer(null, null);
-            if (LibTorrent.Instance.IsStarted)
-            {
-                LibTorrent.Instance.StopClient();
-                for (int i = 0; i < 100 && LibTorrent.Instance.IsStarted; i++) Thread.Sleep(100);
-            }
+            EngineTests.StopEngine();
             Directory.Delete(root, true);
         }
 
@@ -178,11 +173,7 @@ namespace ObriLor.Tests
         {
             var file = AddTorrent("Quiet.Orbit.2020.720p.mp4", "Quiet Orbit", 1004, "Quiet.Orbit.2020.720p.mp4")[0];
             Assert.True(LibTorrent.Instance.StartClient());
-            for (int i = 0; i < 100 && LibTorrent.Instance.Status(H1) == null; i++)
-            {
-                LibTorrent.Instance.AddTorrentHash(H1, "Quiet.Orbit.2020.720p.mp4");
-                Thread.Sleep(100);
-            }
+            LibTorrent.Instance.AddTorrentHash(H1, "Quiet.Orbit.2020.720p.mp4");
             LibTorrent.Instance.PauseTorrent(H1);
             Assert.True(LibTorrent.Instance.Status(H1).Paused);
             Program.StartServer(new string[] { });
@@ -269,6 +260,11 @@ namespace ObriLor.Tests
                 Assert.Empty(Browse(IdOf(popular, "Midnight Ledger")).Elements(Didl + "item"));
 
                 Assert.Equal(WebStandIn.Picture("/t/p/w780/poster-1001.jpg"), Request("/mm-1/cover/action:download:1001").Body);
+
+                // the Search and Browse folders show the pictures shipped beside the program
+                Assert.Equal(File.ReadAllBytes("images/View.jpg"), Request("/mm-1/cover/search:H").Body);
+                Assert.Equal(File.ReadAllBytes("images/Search.jpg"), Request("/mm-1/cover/browse:").Body);
+                Assert.Equal(File.ReadAllBytes("images/View.jpg"), Request("/mm-1/cover/browse:TheMovieDB").Body);
             }
         }
 

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using Microsoft.Win32;
 using ObriLor.DataModel;
@@ -27,7 +26,6 @@ namespace ObriLor.Tests
         const string H3 = "3333333333333333333333333333333333333333";
         readonly string root = Path.Combine(Path.GetTempPath(), "engine-tests-" + Guid.NewGuid().ToString("N"));
         readonly string movies;
-        readonly List<int> engines = new List<int>();
 
         public EngineTests()
         {
@@ -39,35 +37,29 @@ namespace ObriLor.Tests
 
         public void Dispose()
         {
+            StopEngine();
+            Directory.Delete(root, true);
+        }
+
+        // Stops the engine as the window's closing does, and ends it if it does not stop.
+        internal static void StopEngine()
+        {
             if (LibTorrent.Instance.IsStarted)
             {
                 LibTorrent.Instance.StopClient();
                 for (int i = 0; i < 100 && LibTorrent.Instance.IsStarted; i++) Thread.Sleep(100);
             }
-            foreach (var id in engines)
+            foreach (var engine in Process.GetProcessesByName("libtorrent"))
             {
-                try { Process.GetProcessById(id).Kill(); } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) { }
+                try { engine.Kill(); engine.WaitForExit(5000); } catch (InvalidOperationException) { }
             }
-            Directory.Delete(root, true);
         }
 
-        void StartEngine()
+        // Starts the engine as the program does, with none running before; StartClient returns once the engine answers.
+        static void StartEngine()
         {
-            var before = Process.GetProcessesByName("libtorrent").Select(p => p.Id).ToList();
+            Assert.False(LibTorrent.Instance.IsStarted);
             Assert.True(LibTorrent.Instance.StartClient());
-            engines.AddRange(Process.GetProcessesByName("libtorrent").Select(p => p.Id).Except(before));
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    var req = WebRequest.Create("http://localhost:8080/status");
-                    req.Proxy = null;
-                    req.GetResponse().Dispose();
-                    return;
-                }
-                catch (WebException) { Thread.Sleep(100); }
-            }
-            throw new Exception("engine stand-in does not answer");
         }
 
         static TorrentStatus Torrent(string hash, string name, params string[] files)
@@ -102,6 +94,18 @@ namespace ObriLor.Tests
             Assert.Equal("Movie already in queue: Film Three", SourceManager.Instance.HandleMovieHash(H3, "Film Three").Value);
             Assert.Null(LibTorrent.Instance.Status(H3));
             Assert.Equal(2, LibTorrent.Instance.Statuses().Count);
+        }
+
+        [Fact]
+        public void SavedQueueReachesAFreshlyStartedEngine()
+        {
+            Program.Movies.Add(Torrent(H1, "Film.One"));
+            Program.Movies.Add(Torrent(H2, "Film.Two"));
+            // as the start-up does: the engine is started, then at once each stored hash is handed to it
+            StartEngine();
+            foreach (var t in Program.Movies)
+                Assert.True(LibTorrent.Instance.AddTorrentHash(t.InfoHash, t.Name));
+            Assert.Equal(new[] { H1, H2 }, LibTorrent.Instance.Statuses().Select(s => s.InfoHash).OrderBy(h => h));
         }
 
         [Fact]
@@ -165,7 +169,7 @@ namespace ObriLor.Tests
         public void LookupsFindTheTorrentOfSingleAndMultiFileDownloads()
         {
             var single = Torrent(H1, "Film.One.2012.mkv", "Film.One.2012.mkv");
-            var multi = Torrent(H2, "Film.Two.2013.720p-GRP", "Film.Two.mkv", "Extras.mkv");
+            var multi = Torrent(H2, "Film.Two.2013.DVD", "Film.Two.mkv", "Extras.mkv"); // its folder keeps the ".DVD"
             var magnet = Torrent(H3, "Film.Three.2014");
             Program.Movies.Add(single);
             Program.Movies.Add(multi);
@@ -173,8 +177,8 @@ namespace ObriLor.Tests
 
             Assert.Same(single, Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.One.2012", "Film.One.2012.mkv")));
             Assert.Same(single, Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.One.2012.mkv")));
-            Assert.Same(multi, Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.Two.2013.720p-GRP", "Extras.mkv")));
-            Assert.Null(Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.Two.2013.720p-GRP", "Other.mkv")));
+            Assert.Same(multi, Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.Two.2013.DVD", "Extras.mkv")));
+            Assert.Null(Signaler.Instance.TorrentDetailsByFilename(Path.Combine(movies, "Film.Two.2013.DVD", "Other.mkv")));
             Assert.Null(Signaler.Instance.TorrentDetailsByFilename(Path.Combine(root, "Film.Two.mkv")));
 
             // metadata arrives for a magnet: the refresh registers its files again
@@ -193,14 +197,15 @@ namespace ObriLor.Tests
             var saved = Torrent(H1, "Film.One.2012", "Film.One.2012.mkv");
             saved.Progress = "12.5";
             saved.State = state_t.downloading;
-            saved.MovieInfo = new TheMovieDbInfo { title = "Film One", id = 42, poster_path = "http://image.example/p.jpg" };
+            saved.MovieInfo = new TheMovieDbInfo { title = "Film One ", original_title = "", id = 42, poster_path = "http://image.example/p.jpg" };
             session.Store(saved);
             session.SaveChanges();
             try
             {
                 var back = store.OpenSession();
                 var loaded = back.Query<TorrentStatus>().ToList().Single(t => t.InfoHash == H1);
-                Assert.Equal("Film One", loaded.MovieInfo.title);
+                Assert.Equal("Film One ", loaded.MovieInfo.title); // strings come back as stored
+                Assert.Equal("", loaded.MovieInfo.original_title);
                 Assert.Equal(42, loaded.MovieInfo.id);
                 Assert.Equal(state_t.downloading, loaded.State);
                 Assert.Equal("Film.One.2012.mkv", loaded.Files.Single().filename);
@@ -213,7 +218,7 @@ namespace ObriLor.Tests
                 var last = reopened.OpenSession();
                 var again = last.Query<TorrentStatus>().ToList().Single(t => t.InfoHash == H1);
                 Assert.Equal("Film.One.mkv", again.Files.Single().filename);
-                Assert.Equal("Film One", again.MovieInfo.title);
+                Assert.Equal("Film One ", again.MovieInfo.title);
                 last.Delete(again);
                 last.SaveChanges();
                 Assert.DoesNotContain(store.OpenSession().Query<TorrentStatus>().ToList(), t => t.InfoHash == H1);
@@ -265,10 +270,9 @@ namespace ObriLor.Tests
         [Fact]
         public void CommandLineMagnetGoesToTheEngine()
         {
-            StartEngine();
             Assert.False(RegistryHandler.HandleManuallyAddedMagnet("--minimized"));
-            Assert.Empty(LibTorrent.Instance.Statuses());
-            // no other instance runs, so this one stays open
+            Assert.False(LibTorrent.Instance.IsStarted);
+            // no engine runs yet: it is started and takes the magnet; no other instance runs, so this one stays open
             Assert.False(RegistryHandler.HandleManuallyAddedMagnet("magnet:?xt=urn:btih:" + H1 + "&dn=Film.One"));
             Assert.Equal("Film.One", LibTorrent.Instance.Status(H1).Name);
 

@@ -139,15 +139,28 @@ namespace ObriLor.Tests
         }
 
         [Fact]
-        public void UpdateCheckAppliesThePatchAndKeepsTheOldProgram()
+        public void UpdateCheckAppliesAGoodPatchEvenAfterABrokenOne()
         {
             byte[] original = File.ReadAllBytes(ProgramFile);
-            web.AddPatch(Version, SameBytesPatch(original));
             try
             {
                 UpgradeManager.Instance.CheckForUpdates();
-                WaitFor(() => File.Exists(ProgramFile + ".old") && File.Exists(ProgramFile));
+                Assert.DoesNotContain(web.Requests, r => r.Url.AbsolutePath == "/admin/patch");
+
+                // a BSDIFF40 header whose blocks are no bzip2 data: the program is left as it is
+                var broken = SameBytesPatch(original).Take(32).Concat(Encoding.ASCII.GetBytes("not bzip2 data")).ToArray();
+                web.AddPatch(Version, broken);
+                UpgradeManager.Instance.CheckForUpdates();
+                WaitFor(() => File.Exists("installer.log") && File.ReadAllText("installer.log").Contains("Error patching"));
                 Assert.Contains(web.Requests, r => r.Url.AbsolutePath == "/admin/patch" && r.Query["version"] == Version);
+                Assert.Contains("Error patching", File.ReadAllText("installer.log"));
+                Assert.False(File.Exists(ProgramFile + ".old"));
+                Assert.Equal(original, File.ReadAllBytes(ProgramFile));
+
+                // the next patch replaces the broken one and is applied, the old program kept
+                web.AddPatch(Version, SameBytesPatch(original));
+                UpgradeManager.Instance.CheckForUpdates();
+                WaitFor(() => File.Exists(ProgramFile + ".old") && File.Exists(ProgramFile));
                 Assert.Equal(original, File.ReadAllBytes(ProgramFile + ".old"));
                 Assert.Equal(original, File.ReadAllBytes(ProgramFile));
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(ProgramFile), "*.patch"));
@@ -159,47 +172,24 @@ namespace ObriLor.Tests
         }
 
         [Fact]
-        public void UpdateCheckWithoutPatchOrWithABrokenOneLeavesTheProgram()
+        public void DiscoveryListsTheRendererAndPlayOnSendsStopUriAndPlay()
         {
-            byte[] original = File.ReadAllBytes(ProgramFile);
-            try
-            {
-                UpgradeManager.Instance.CheckForUpdates();
-                Assert.DoesNotContain(web.Requests, r => r.Url.AbsolutePath == "/admin/patch");
-
-                web.AddPatch(Version, Encoding.ASCII.GetBytes("BSDIFF39 not a patch"));
-                UpgradeManager.Instance.CheckForUpdates();
-                WaitFor(() => File.ReadAllText("installer.log").Contains("Error patching"));
-                Assert.Contains(web.Requests, r => r.Url.AbsolutePath == "/admin/patch");
-                Assert.False(File.Exists(ProgramFile + ".old"));
-                Assert.Equal(original, File.ReadAllBytes(ProgramFile));
-            }
-            finally
-            {
-                RemoveUpdateFiles();
-            }
-        }
-
-        [Fact]
-        public void DiscoveryListsRenderersAndPlayOnSendsStopUriAndPlay()
-        {
-            var transport = new Service("urn:schemas-upnp-org:service:AVTransport:1");
-            var tv = new Device("uuid:tv", "Living room TV", transport);
             var nas = new Device("uuid:nas", "NAS", new Service("urn:schemas-upnp-org:service:ContentDirectory:1"));
-            StandInNetwork.Add(tv);
             StandInNetwork.Add(nas);
             try
             {
+                // the stand-in renderer is on the network without a test putting it there
                 UPNPapi.Instance.StartDiscovery();
-                Assert.Equal(new[] { "Living room TV" }, Program.DLNAdevices);
+                Assert.Equal(new[] { "Stand-in renderer" }, Program.DLNAdevices);
 
-                UPNPapi.Instance.PlayOn("http://127.0.0.1:9000/mm-1/file/42", "Living room TV");
-                Assert.Equal(new[] { "Stop", "SetAVTransportURI", "Play" }, transport.InvokedActions.Select(a => a.Key));
-                Assert.Equal("http://127.0.0.1:9000/mm-1/file/42", transport.InvokedActions[1].Value[1]);
+                var transport = StandInNetwork.Renderer.Services.Single();
+                int before = transport.InvokedActions.Count;
+                UPNPapi.Instance.PlayOn("http://127.0.0.1:9000/mm-1/file/42", "Stand-in renderer");
+                Assert.Equal(new[] { "Stop", "SetAVTransportURI", "Play" }, transport.InvokedActions.Skip(before).Select(a => a.Key));
+                Assert.Equal("http://127.0.0.1:9000/mm-1/file/42", transport.InvokedActions[before + 1].Value[1]);
             }
             finally
             {
-                StandInNetwork.Remove(tv);
                 StandInNetwork.Remove(nas);
             }
         }
@@ -213,7 +203,7 @@ namespace ObriLor.Tests
             UPNPapi.Instance.StartDiscovery();
             UPNPapi.Instance.PlayOn("http://127.0.0.1:9000/mm-1/file/1", "Kitchen TV");
             StandInNetwork.Remove(tv);
-            Assert.Empty(Program.DLNAdevices);
+            Assert.Equal(new[] { "Stand-in renderer" }, Program.DLNAdevices);
             UPNPapi.Instance.PlayOn("http://127.0.0.1:9000/mm-1/file/1", "Bedroom TV");
             Assert.Empty(transport.InvokedActions);
         }

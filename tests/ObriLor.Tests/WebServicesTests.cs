@@ -105,8 +105,8 @@ namespace ObriLor.Tests
         [Fact]
         public void TorrentSearchRules()
         {
-            // TS and CAM releases are dropped: the best one left is picked.
-            Assert.Equal(new[] { "Harbor.Lights.2026.720p.WEBRip" }, ThePirateBayAPI.Instance.SearchMovies("Harbor Lights").Select(t => t.name));
+            // TS and CAM releases are dropped: the best one left is picked. The text is sent whole, "&" included.
+            Assert.Equal(new[] { "Harbor.Lights.2026.720p.WEBRip" }, ThePirateBayAPI.Instance.SearchMovies("Harbor & Lights").Select(t => t.name));
             Assert.Equal("Harbor.Lights.2026.720p.WEBRip", ThePirateBayAPI.Instance.SearchSingleMovie("Harbor Lights").name);
             Assert.Empty(ThePirateBayAPI.Instance.SearchMovies("Quiet Orbit"));
             Assert.Null(ThePirateBayAPI.Instance.SearchSingleMovie("Quiet Orbit"));
@@ -178,15 +178,30 @@ namespace ObriLor.Tests
         }
 
         [Fact]
-        public void EpisodeTorrentGetsEpisodeDetails()
+        public void EpisodeTorrentGetsTheShowWithItsEpisodeNumber()
         {
+            // "Next episode" searches this title with the next episode number, so it ends with the number.
             var episode = Refresh("Night.Harbour.S01E02.720p.HDTV").MovieInfo;
-            Assert.Equal("Night Harbour S01E02 Low Tide", episode.title);
-            Assert.Equal("tt9200102", episode.Details.imdb_id);
-            Assert.Equal(7102, episode.Details.id);
-            // An episode the service does not know gets the show's details.
-            Assert.Equal("Night Harbour S05E09", Refresh("Night.Harbour.S05E09.720p").MovieInfo.title);
+            Assert.Equal("Night Harbour S01E02", episode.title);
+            Assert.Equal("Night Harbour S01E02", episode.Details.title);
+            Assert.Equal("tt9200001", episode.Details.imdb_id);
             Assert.Equal("Lost.Show.S01E01", Refresh("Lost.Show.S01E01").MovieInfo.title);
+        }
+
+        [Fact]
+        public void ImdbIdsGiveTheFilmOrTheShow()
+        {
+            var film = TheMovideDBapi.Instance.QueryByIMDB("tt9100101");
+            Assert.Equal("The Iron Harbor", film.title);
+            Assert.Equal("tt9100101", film.Details.imdb_id);
+
+            var show = TheMovideDBapi.Instance.QueryByIMDB("tt9200001");
+            Assert.Equal("Night Harbour", show.title);
+            Assert.Equal("2018-01-01", show.release_date);
+            Assert.Equal(TheMovideDBapi.ImageUrl + "/poster-8001.jpg", show.poster_path);
+            Assert.Equal("tt9200001", show.Details.imdb_id);
+
+            Assert.Equal("tt0000001", TheMovideDBapi.Instance.QueryByIMDB("tt0000001").title);
         }
     }
 }

@@ -77,7 +77,7 @@ namespace ObriLor
             // Each call overwrites "libtorrent.exe.log" in the current directory.
             File.WriteAllText(process + ".log", str);
            
-            return true;
+            return WaitUntilAnswering();
         }
 
         try
@@ -91,11 +91,11 @@ namespace ObriLor
             info.RedirectStandardOutput = true;
             str += "attempting to start: " + process;
             str += " in: " + Directory.GetCurrentDirectory();
-            // True means the process was launched, not that its HTTP interface is answering yet;
-            // the Process object is not kept.
+            // True once the launched process answers on its HTTP interface; the Process object is
+            // not kept.
             Process.Start(info);
             File.WriteAllText(process + ".log", str);
-            return true;
+            return WaitUntilAnswering();
         }
         catch (Exception e)
         {
@@ -107,6 +107,21 @@ namespace ObriLor
       }
 
       
+
+    /// <summary>
+    /// Waits until the engine answers on its HTTP interface, for at most 30 seconds
+    /// </summary>
+    /// <returns>True if it answered</returns>
+    private bool WaitUntilAnswering()
+    {
+      DateTime until = DateTime.Now.AddSeconds(30);
+      while (DateTime.Now < until)
+      {
+        if (client.Execute(new RestRequest("status") { Timeout = 1000 }).ResponseStatus == ResponseStatus.Completed) return true;
+        System.Threading.Thread.Sleep(100);
+      }
+      return false;
+    }
 
     /// <summary>
     /// Function to set libtorrents session options

@@ -28,8 +28,8 @@ namespace Raven.Client.Embedded
 {
 	public class EmbeddableDocumentStore : IDocumentStore
 	{
-		// Only properties that can be read back are data; computed ones are left out.
-		internal static readonly BsonMapper Mapper = new BsonMapper { ResolveMember = (type, member, map) => { if (map.Setter == null) map.FieldName = null; } };
+		// Only properties that can be read back are data; computed ones are left out. Strings come back as stored.
+		internal static readonly BsonMapper Mapper = new BsonMapper { TrimWhitespace = false, EmptyStringToNull = false, ResolveMember = (type, member, map) => { if (map.Setter == null) map.FieldName = null; } };
 
 		public string DataDirectory { get; set; }
 

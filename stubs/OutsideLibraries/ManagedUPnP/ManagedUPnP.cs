@@ -1,6 +1,7 @@
 // Stand-in for ManagedUPnP (UPnP device discovery and control; not served here). There is no SSDP:
-// the devices "on the network" are the ones put on StandInNetwork, and a started Discovery reports
-// them. A service records each action it is told, so a stand-in renderer shows what it was sent.
+// the devices "on the network" are the ones on StandInNetwork, which holds one stand-in renderer from
+// the start, and a started Discovery reports them. A service records each action it is told, so a
+// stand-in renderer shows what it was sent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +52,10 @@ namespace ManagedUPnP
 
 	// The devices that answer discovery here; a device put on or taken off is announced to started discoveries.
 	public static class StandInNetwork {
-		static readonly List<Device> devices = new List<Device>();
+		// The renderer (with AVTransport) that is on the network in every process, as a TV on the LAN.
+		public static readonly Device Renderer = new Device("uuid:obrilor-stand-in-renderer", "Stand-in renderer",
+			new Service("urn:schemas-upnp-org:service:AVTransport:1"));
+		static readonly List<Device> devices = new List<Device> { Renderer };
 		internal static event Action<Device, bool> Changed;
 
 		public static void Add(Device device) {

@@ -21,8 +21,8 @@ namespace ObriLor.Helpers
         }
 
         /// <summary>
-        /// Hands a magnet link to the engine. True only when another ObriLor instance runs: it
-        /// shows the torrent, so this one can close.
+        /// Hands a magnet link to the engine, started first when it does not run yet. True only
+        /// when another ObriLor instance runs: it shows the torrent, so this one can close.
         /// </summary>
         public static bool HandleManuallyAddedMagnet(string arg)
         {
@@ -30,7 +30,7 @@ namespace ObriLor.Helpers
             {
                 return false;
             }
-            bool added = LibTorrent.Instance.AddMagnetLink(arg);
+            bool added = LibTorrent.Instance.StartClient() && LibTorrent.Instance.AddMagnetLink(arg);
             int self = Process.GetCurrentProcess().Id;
             return added && Process.GetProcessesByName("ObriLor").Any(p => p.Id != self);
         }

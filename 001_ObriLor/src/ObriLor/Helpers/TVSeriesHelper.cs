@@ -109,7 +109,6 @@ namespace ObriLor.Helpers
                     };
                     info.Details.genres = new List<Genre>();
                     updated.MovieInfo = info;
-                    return;
                 }
 
                 // Title reads like "Show S01E02", with both numbers padded to two digits.

@@ -119,21 +119,50 @@ namespace ObriLor.Helpers
         }
 
         /// <summary>
-        /// Never returns null: when the id is unknown, a placeholder whose title is the id.
+        /// A film, else a TV show (its name as title, its first air date as release date), found
+        /// by its IMDB id. Never returns null: when the id is unknown, a placeholder whose title is
+        /// the id.
         /// </summary>
         public TheMovieDbInfo QueryByIMDB(string imdbId)
         {
             RestRequest request = GetRequest("find/" + Uri.EscapeDataString(imdbId));
             request.AddQueryParameter("external_source", "imdb_id");
             IRestResponse<TMDBFindObject> response = client.Execute<TMDBFindObject>(request);
-            if (response.StatusCode != HttpStatusCode.OK || response.Data == null || response.Data.movie_results == null || response.Data.movie_results.Count == 0)
-                return new TheMovieDbInfo { title = imdbId };
-
-            var movie = response.Data.movie_results.First();
-            movie.Details = GetDetails(movie.id.ToString());
-            movie.poster_path = FullImageUrl(movie.poster_path);
-            movie.backdrop_path = FullImageUrl(movie.backdrop_path);
-            return movie;
+            TMDBFindObject found = response.StatusCode == HttpStatusCode.OK ? response.Data : null;
+            if (found != null && found.movie_results != null && found.movie_results.Count > 0)
+            {
+                var movie = found.movie_results.First();
+                movie.Details = GetDetails(movie.id.ToString());
+                movie.poster_path = FullImageUrl(movie.poster_path);
+                movie.backdrop_path = FullImageUrl(movie.backdrop_path);
+                return movie;
+            }
+            if (found != null && found.tv_results != null && found.tv_results.Count > 0)
+            {
+                var show = found.tv_results.First();
+                return new TheMovieDbInfo
+                {
+                    id = show.id,
+                    title = show.name,
+                    original_title = show.original_name,
+                    release_date = show.first_air_date,
+                    poster_path = FullImageUrl(show.poster_path),
+                    backdrop_path = FullImageUrl(show.backdrop_path),
+                    Details = new MovieInfo
+                    {
+                        id = show.id,
+                        imdb_id = imdbId,
+                        title = show.name,
+                        original_title = show.original_name,
+                        overview = show.overview,
+                        release_date = show.first_air_date,
+                        poster_path = show.poster_path,
+                        backdrop_path = show.backdrop_path,
+                        genres = new List<Genre>()
+                    }
+                };
+            }
+            return new TheMovieDbInfo { title = imdbId };
         }
 
         public List<TheMovieDbInfo> GetUpcoming()

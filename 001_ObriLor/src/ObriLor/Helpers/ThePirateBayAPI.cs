@@ -95,14 +95,14 @@ namespace ObriLor.Helpers
 
         public TPBInfo SearchSingleMovie(string query)
         {
-            var result = GetGeneric("/search?id=" + query + "&top=20");
+            var result = GetGeneric("/search?id=" + Uri.EscapeDataString(query) + "&top=20");
             // Null when nothing matched or everything was filtered out.
             return result.FirstOrDefault();
         }
 
         public List<TPBInfo> SearchMovies(string query)
         {
-            return GetGeneric("/search?id=" + query + "&top=20");
+            return GetGeneric("/search?id=" + Uri.EscapeDataString(query) + "&top=20");
         }
     }
 }

@@ -121,8 +121,8 @@ namespace TorrentDLNA.Signal
                 torrentFolderOrFile = trimmedMovieFilePath.Substring(0, trimmedMovieFilePath.IndexOf(Path.DirectorySeparatorChar));
             }
 
-            // if the folder or file has an extension, trim it off
-            if (System.IO.Path.GetExtension(torrentFolderOrFile).Length == 3 || System.IO.Path.GetExtension(torrentFolderOrFile).Length == 4)
+            // if a file directly in the movies folder has an extension, trim it off; a folder keeps its whole name
+            if (torrentFolderOrFile == trimmedMovieFilePath && (System.IO.Path.GetExtension(torrentFolderOrFile).Length == 3 || System.IO.Path.GetExtension(torrentFolderOrFile).Length == 4))
             {
                 torrentFolderOrFile = System.IO.Path.GetFileNameWithoutExtension(torrentFolderOrFile);
             }

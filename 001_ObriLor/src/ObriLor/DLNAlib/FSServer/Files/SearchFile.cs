@@ -13,10 +13,11 @@ namespace ObriLor.DLNAlib.FSServer.Files
     {
         protected IMediaFolder _parent { get; set; }
         /// <summary>
-        /// The cover is held only through a weak reference, so it can be collected and the cover
-        /// getter may later return null.
+        /// The cover is held only through a weak reference, so it can be collected; the Cover
+        /// getter then makes it again from its file.
         /// </summary>
         private WeakReference _cover = new WeakReference(null);
+        private FileInfo coverFile;
         protected Cover cover
         {
             get { return (_cover.Target as Cover); }
@@ -24,7 +25,7 @@ namespace ObriLor.DLNAlib.FSServer.Files
         }
         public virtual IMediaCoverResource Cover
         {
-            get { return cover; }
+            get { return cover ?? (cover = new Cover(coverFile)); }
         }
         public List<IMediaFolder> childFolders = new List<IMediaFolder>();
         public List<IMediaResource> childItems = new List<IMediaResource>();
@@ -34,6 +35,7 @@ namespace ObriLor.DLNAlib.FSServer.Files
             this._parent = parent;
             this.Title = title;
             this.Id = id;
+            this.coverFile = coverFile;
             // The cover is always null at this point because the field starts as a WeakReference
             // to null, so a cover is always created.
             if (cover == null)
@@ -57,7 +59,6 @@ namespace ObriLor.DLNAlib.FSServer.Files
             {
                 var rv = new RawHeaders();
                 rv.Add("Title", Title);
-                // HasCover is added only while the weakly held cover is still alive.
                 if (Cover != null)
                 {
                     rv.Add("HasCover", "true");
