@@ -13,19 +13,19 @@ namespace ObriLor.DLNAlib.FSServer.Files
     {
         protected IMediaFolder _parent { get; set; }
         /// <summary>
-        /// The cover is held only through a weak reference, so it can be collected; the Cover
-        /// getter then makes it again from its file.
+        /// The cover is held only through a weak reference, so it can be collected; the getter
+        /// then makes it again from its file.
         /// </summary>
         private WeakReference _cover = new WeakReference(null);
         private FileInfo coverFile;
         protected Cover cover
         {
-            get { return (_cover.Target as Cover); }
+            get { return (_cover.Target as Cover) ?? (cover = new Cover(coverFile)); }
             set { _cover = new WeakReference(value); }
         }
         public virtual IMediaCoverResource Cover
         {
-            get { return cover ?? (cover = new Cover(coverFile)); }
+            get { return cover; }
         }
         public List<IMediaFolder> childFolders = new List<IMediaFolder>();
         public List<IMediaResource> childItems = new List<IMediaResource>();
@@ -36,12 +36,6 @@ namespace ObriLor.DLNAlib.FSServer.Files
             this.Title = title;
             this.Id = id;
             this.coverFile = coverFile;
-            // The cover is always null at this point because the field starts as a WeakReference
-            // to null, so a cover is always created.
-            if (cover == null)
-            {
-                cover = new Cover(coverFile);
-            }
         }
 
         Stream IMediaResource.Content { get { return cover.Content; } }
