@@ -37,8 +37,8 @@ namespace LibTorrentEngine
 				Console.Error.WriteLine("cannot listen on localhost:8080: " + e.Message);
 				return 1;
 			}
-			// Nothing is written to standard output: LibTorrent redirects it and keeps no reader, so a write
-			// could fail once that pipe is closed.
+			// Like the engine, it logs each request and its answer to standard output, which LibTorrent redirects
+			// and reads.
 			while (true) {
 				var ctx = listener.GetContext();
 				var raw = ctx.Request.RawUrl;
@@ -53,6 +53,7 @@ namespace LibTorrentEngine
 					code = 500;
 					body = e.Message;
 				}
+				Console.WriteLine(DateTime.Now.ToString("s") + " " + code + " " + raw + " " + body);
 				var bytes = Encoding.UTF8.GetBytes(body);
 				ctx.Response.StatusCode = code;
 				ctx.Response.ContentType = body.StartsWith("{") ? "application/json" : "text/plain";

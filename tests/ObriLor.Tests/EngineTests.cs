@@ -81,7 +81,9 @@ namespace ObriLor.Tests
             StartEngine();
             var magnet = SourceManager.Instance.HandleMovieMagnet("magnet:?xt=urn:btih:" + H1 + "&dn=Film.One.2012", "Film One");
             Assert.True(magnet.Key);
-            Assert.Equal("Added movie to queue: Film.Two.2013", SourceManager.Instance.HandleMovieHash(H2, "Film.Two.2013").Value);
+            var hash = SourceManager.Instance.HandleMovieHash(H2, "Film.Two.2013");
+            Assert.True(hash.Key);
+            Assert.Equal("Added movie to queue: Film.Two.2013", hash.Value);
 
             var one = LibTorrent.Instance.Status(H1);
             Assert.Equal("Film.One.2012", one.Name);
@@ -121,6 +123,9 @@ namespace ObriLor.Tests
             LibTorrent.Instance.PauseTorrent(H1);
             LibTorrent.Instance.StartTorrent(H1);
             Assert.False(LibTorrent.Instance.Status(H1).Paused);
+            // the engine logs each request to its standard output, more than a pipe holds, and goes on answering
+            for (int i = 0; i < 200; i++)
+                Assert.NotNull(LibTorrent.Instance.Status(H1));
             Assert.True(LibTorrent.Instance.RemoveTorrent(H1));
             Assert.Null(LibTorrent.Instance.Status(H1));
             Assert.Empty(LibTorrent.Instance.Statuses());

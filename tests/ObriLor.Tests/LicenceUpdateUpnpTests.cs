@@ -164,6 +164,8 @@ namespace ObriLor.Tests
                 Assert.Equal(original, File.ReadAllBytes(ProgramFile + ".old"));
                 Assert.Equal(original, File.ReadAllBytes(ProgramFile));
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(ProgramFile), "*.patch"));
+                // the check and the patch come over https
+                Assert.All(web.Requests.Where(r => r.Host == "www.updates.example"), r => Assert.Equal("https", r.Url.Scheme));
             }
             finally
             {

@@ -200,9 +200,11 @@ namespace ObriLor.Tests
         public void BurningSubtitlesMakesACopyWithThemInThePicture()
         {
             var torrent = SubtitledFilm(out string video);
+            // a character that a file name cannot hold is left out of the copy's name
+            torrent.MovieInfo.title = "Harbor/Film";
             AddSubtitles(torrent, true);
 
-            var copy = InFolder("Harbor.Film", "SUBS-Harbor Film-0.mp4");
+            var copy = InFolder("Harbor.Film", "SUBS-HarborFilm-0.mp4");
             Assert.True(Brightest(copy) > 150);
             Assert.True(Brightest(video) < 50);
             Assert.InRange(Duration(copy), 1.9, 2.1);
@@ -216,6 +218,8 @@ namespace ObriLor.Tests
         public void AddingASubtitleTrackMakesACopyWithASubtitleStreamOnce()
         {
             var torrent = SubtitledFilm(out string video);
+            // a finished download that does not go on seeding is complete too
+            torrent.State = state_t.finished;
             AddSubtitles(torrent, false);
 
             var copy = InFolder("Harbor.Film", "SUBS-Harbor Film-0.mkv");
@@ -238,12 +242,13 @@ namespace ObriLor.Tests
             Assert.Contains("Filename does not exist, probably removed, cannot burn subtitles: " + InFolder("Two.Parts", "gone.mkv"), steps);
             Assert.Contains("Couldn't find SRT file for movie, cannot burn subtitles: " + InFolder("Two.Parts", "nosrt.mp4"), steps);
 
-            File.WriteAllText(InFolder("Two.Parts", "nosrt.srt"), "1\n00:00:00,000 --> 00:00:01,000\nHI\n");
-            torrent.MovieInfo.title = "../../../../Escaped";
+            // a file of the torrent that lies outside the movies folder is skipped
+            File.WriteAllText(Path.Combine(root, "Escaped.mp4"), "video");
+            File.WriteAllText(Path.Combine(root, "Escaped.srt"), "1\n00:00:00,000 --> 00:00:01,000\nHI\n");
+            torrent.Files[0].filename = "../../Escaped.mp4";
             AddSubtitles(torrent, true);
             Assert.Contains("Subtitle file path is outside the movies folder", LogSinceStart());
-            Assert.Equal(new[] { "nosrt.mp4", "nosrt.srt" }, Directory.GetFiles(InFolder("Two.Parts", "")).Select(Path.GetFileName).OrderBy(f => f));
-            Assert.False(File.Exists(Path.Combine(root, "Escaped-1.mp4")));
+            Assert.Equal(new[] { "Escaped.mp4", "Escaped.srt", "Movies" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName).OrderBy(f => f));
         }
 
         [Fact]

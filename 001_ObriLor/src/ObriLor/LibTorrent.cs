@@ -92,8 +92,8 @@ namespace ObriLor
             str += "attempting to start: " + process;
             str += " in: " + Directory.GetCurrentDirectory();
             // True once the launched process answers on its HTTP interface; the Process object is
-            // not kept.
-            Process.Start(info);
+            // not kept, and its output is read and dropped so the engine never blocks on a full pipe.
+            Process.Start(info).BeginOutputReadLine();
             File.WriteAllText(process + ".log", str);
             return WaitUntilAnswering();
         }
@@ -171,8 +171,8 @@ namespace ObriLor
     public bool AddTorrentHash(string hash, string name)
     {
       if(!IsStarted) return false;
-		// Hash "abc" and name "x" give "magnet:?xt=urn:btih:abc&dn=x".
-		string magnet = "magnet:?xt=urn:btih:" + hash + "&dn=" + name;
+		// Hash "abc" and name "x y" give "magnet:?xt=urn:btih:abc&dn=x+y"; the name is URL-encoded.
+		string magnet = "magnet:?xt=urn:btih:" + hash + "&dn=" + System.Web.HttpUtility.UrlEncode(name);
         return AddMagnetLink(magnet);
     }
 

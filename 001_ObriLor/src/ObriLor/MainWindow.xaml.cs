@@ -70,9 +70,8 @@ namespace ObriLor
                 }
                 catch (Exception e)
                 {
-                    // InnerException is read without a null check, so an error without an inner
-                    // exception throws again here and reaches the outer catch.
-                    MessageBox.Show("error initalizing obrilor:" + e.Message + "\n" + e.InnerException.Message);
+                    // An error without an inner exception shows its own message only.
+                    MessageBox.Show("error initalizing obrilor:" + e.Message + "\n" + e.InnerException?.Message);
                 }            
                 TorrentDLNA.TVLogger.Setup.SetupLogging(this.Dispatcher);
                 ObriLor.Helpers.UPNPapi.Instance.StartDiscovery();         
@@ -162,7 +161,7 @@ namespace ObriLor
                 catch (Exception e)
                 {
                     MessageBox.Show("Error initializing data store, already running?", e.Message);
-                    this.Close();
+                    this.Dispatcher.Invoke(new Action(() => this.Close()));
                 }
             }
             );
@@ -463,30 +462,37 @@ namespace ObriLor
         private void RefreshData(object state)
         {
 
-            // TimeSpan.Seconds is the 0–59 seconds part of the difference, not the total. For
-            // example, 75 s since the last refresh gives 15.
-            if ((DateTime.Now - this.lastRefresh).Seconds < MySettings.Default.SecondsRefresh || this.isClosing || Application.Current == null || Program.Movies == null || !this.StartupCompleted)
+            // The whole time since the last refresh is compared, for example 75 s with 75.
+            if ((DateTime.Now - this.lastRefresh).TotalSeconds < MySettings.Default.SecondsRefresh || this.isClosing || Application.Current == null || Program.Movies == null || !this.StartupCompleted)
             {
                 return;
             }
-            // The static mutex lets only one refresh run at a time when timer ticks overlap.
-            // Because it is released at the end without try/finally, an exception before
-            // ReleaseMutex leaves it held by the thread that threw.
+            // The static mutex lets only one refresh run at a time when timer ticks overlap. It is
+            // released in finally, so an error in the refresh is logged and frees it.
             mutextRefresh.WaitOne();
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            try
             {
-                this.BusyTorrentGrid.BusyContent = "Updating statuses";
-                this.BusyTorrentGrid.IsBusy = true;
-            }));
-            UpdateMovieListFromLibTorrent();
-            this.PauseBufferedTorrents();
-            AutoFitMovieGrid(Program.Movies.ToList());
-            this.Dispatcher.BeginInvoke(new Action(() =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    this.BusyTorrentGrid.BusyContent = "Updating statuses";
+                    this.BusyTorrentGrid.IsBusy = true;
+                }));
+                UpdateMovieListFromLibTorrent();
+                this.PauseBufferedTorrents();
+                AutoFitMovieGrid(Program.Movies.ToList());
+                this.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    this.BusyTorrentGrid.IsBusy = false;
+                }));
+            }
+            catch (Exception e)
             {
-                this.BusyTorrentGrid.IsBusy = false;
-            }));
-
-            mutextRefresh.ReleaseMutex();
+                logger.Error("Error refreshing data:" + e.Message);
+            }
+            finally
+            {
+                mutextRefresh.ReleaseMutex();
+            }
             // lastRefresh is set after the work finishes, so the spacing check counts from the end
             // of the last refresh.
             this.lastRefresh = DateTime.Now;
@@ -538,7 +544,8 @@ namespace ObriLor
         /// <summary>
         /// Torrents already in Program.Movies get the client's status copied onto them. New hashes
         /// get metadata looked up, are added and saved, and trailers and subtitles are fetched one
-        /// minute later.
+        /// minute later. The grid shows Program.Movies, so it and its torrents are changed on the
+        /// UI thread, and searched in a copy.
         /// </summary>
         private void UpdateMovieListFromLibTorrent()
         {
@@ -553,7 +560,7 @@ namespace ObriLor
             }
             foreach (TorrentStatus updated in updatedStatusList)
             {                
-                TorrentStatus currentStatus = Program.Movies.Where(n => n.InfoHash == updated.InfoHash)
+                TorrentStatus currentStatus = Program.Movies.ToList().Where(n => n.InfoHash == updated.InfoHash)
                     .FirstOrDefault();
                 if (currentStatus != null)
                 {
@@ -566,11 +573,14 @@ namespace ObriLor
                         {
                             Program.RegisterTorrnetInLookups(updated);
                         }
-                        currentStatus.Copy(updated); 
-                        // Buffered and Progress are stored as text. PauseBufferedTorrents strips
-                        // the "%" again before parsing.
-                        currentStatus.Buffered = RegistryHandler.CalcBuffered(updated.BitField);
-                        currentStatus.Progress = updated.Progress + " %";
+                        this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            currentStatus.Copy(updated);
+                            // Buffered and Progress are stored as text. PauseBufferedTorrents strips
+                            // the "%" again before parsing.
+                            currentStatus.Buffered = RegistryHandler.CalcBuffered(updated.BitField);
+                            currentStatus.Progress = updated.Progress + " %";
+                        }));
                     }
                     catch (Exception e)
                     {
@@ -605,12 +615,15 @@ namespace ObriLor
                 }
                 try
                 {
-                    Program.Movies.Add(updated);
-                    // Every newly added torrent triggers a full save of the queue to the store.
-                    this.SaveAllMovies();
-                    // A System.Timers.Timer without AutoReset=false fires every 60 s, so metadata
-                    // generation repeats for this torrent every minute.
-                    System.Timers.Timer t = new System.Timers.Timer(60000);
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        Program.Movies.Add(updated);
+                        // Every newly added torrent triggers a full save of the queue to the store.
+                        this.SaveAllMovies();
+                    }));
+                    // The System.Timers.Timer fires once, 60 s later, so metadata generation runs
+                    // once for this torrent.
+                    System.Timers.Timer t = new System.Timers.Timer(60000) { AutoReset = false };
                     t.Elapsed += (object o, ElapsedEventArgs e) =>
                     {
                         try
@@ -1042,7 +1055,7 @@ namespace ObriLor
 
         /// <summary>
         /// Settings are saved before the startup registration is updated from them. Errors are
-        /// ignored and leave the tab open.
+        /// shown and leave the tab open.
         /// </summary>
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
@@ -1053,8 +1066,9 @@ namespace ObriLor
                 this.tabItemSettings.Visibility = Visibility.Hidden;
                 this.tabControl.SelectedIndex = 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Error saving settings: " + ex.Message);
             }
         }
 
@@ -1120,7 +1134,7 @@ namespace ObriLor
             {
                 if (Program.Movies != null)
                 {
-                    foreach (TorrentStatus movie in Program.Movies)
+                    foreach (TorrentStatus movie in Program.Movies.ToList())
                     {
                         decimal buffered;
                         // A Buffered value that is null or does not parse skips both checks for
@@ -1491,6 +1505,7 @@ namespace ObriLor
             similarPopup.IsOpen = false;                        
             if (gridPlaylist.SelectedItem==null)
             {
+                HideGridRows(false);
                 return;
             }
             Type type = gridPlaylist.SelectedItem.GetType();
@@ -1536,7 +1551,7 @@ namespace ObriLor
                     if (queryParameters["magnet:?xt"] != null)
                     {
                         string[] splitted = queryParameters["magnet:?xt"].Split(':');// urn:btih:addlkasdk                        
-                        if (splitted.Length >= 2)
+                        if (splitted.Length >= 3)
                         {
                             hash = splitted[2];
                         }
@@ -1744,10 +1759,14 @@ namespace ObriLor
         }
 
         /// <summary>
-        /// Tests the port of the first queued torrent, so an empty queue throws here.
+        /// Tests the port of the first queued torrent; with an empty queue there is no port to test.
         /// </summary>
         private void btnTestPort_Click(object sender, RoutedEventArgs e)
         {
+            if (Program.Movies.Count == 0)
+            {
+                return;
+            }
             var port = Program.Movies.FirstOrDefault().Port;
             if (!TestUPNP.IsPortConnected(port, true))
             {
@@ -1836,9 +1855,9 @@ namespace ObriLor
                 }
                 foreach (FileDetails f in ts.Files)
                 {
-                    // Substring(1) drops the leading dot. A file with no extension gives an empty
-                    // string and throws here.
-                    string ext = Path.GetExtension(f.filename).ToLower().Substring(1);
+                    // TrimStart drops the leading dot. A file with no extension gives an empty
+                    // string, which maps to no media type.
+                    string ext = Path.GetExtension(f.filename).ToLower().TrimStart('.');
                     if (DlnaMaps.Ext2Media.ContainsKey(ext))
                     {
                         var type = DlnaMaps.Ext2Media[ext];

@@ -222,8 +222,10 @@ namespace ObriLor.Helpers
                         }
                     };
 
-                    // Create a timer that waits one second, then invokes the delegate.  
-                    Timer timer = new Timer(timerCallback, null, 1000, Timeout.Infinite);
+                    // Create a timer that waits one second, then invokes the delegate; the delegate
+                    // holds the timer, so it is not collected before it fires, and disposes it.
+                    Timer timer = null;
+                    timer = new Timer(state => { timerCallback(state); timer.Dispose(); }, null, 1000, Timeout.Infinite);
                 }
             }
             catch (Exception e)

@@ -103,8 +103,9 @@ namespace ObriLor.Helpers
         }
 
         /// <summary>
-        /// Blocks the calling thread, possibly for a long time. It sleeps a minute per wait or per
-        /// failed conversion and retries until the download finishes and a conversion succeeds.
+        /// Blocks the calling thread, possibly for a long time. It sleeps a minute per wait, per
+        /// failed conversion or per error and retries until the download finishes and a
+        /// conversion succeeds.
         /// </summary>
         public static void AddSubtitlesToMovie(TorrentStatus movie, bool BurnSubtitle)
         {
@@ -145,20 +146,23 @@ namespace ObriLor.Helpers
                             continue;
                         }
 
+                        // The title becomes part of a file name, so characters that a file name
+                        // cannot hold are dropped, for example "Face/Off" gives "FaceOff".
+                        String title = string.Concat((movie.MovieInfo.title ?? "").Split(Path.GetInvalidFileNameChars()));
                         // create file path
                         string newFile = "";
                         if (BurnSubtitle)
                         {
                             //don't keep hardsubtitle ext if empty - just keep the original video extension
                             if (string.IsNullOrEmpty(MySettings.Default.HardSubtitleExtension))
-                                newFile = Path.Combine(Path.GetDirectoryName(moviepath), "SUBS-" + movie.MovieInfo.title + "-" + movie.Files.IndexOf(fd) + Path.GetExtension(fd.filename));
+                                newFile = Path.Combine(Path.GetDirectoryName(moviepath), "SUBS-" + title + "-" + movie.Files.IndexOf(fd) + Path.GetExtension(fd.filename));
                             else
-                                newFile = Path.Combine(Path.GetDirectoryName(moviepath), "SUBS-" + movie.MovieInfo.title + "-" + movie.Files.IndexOf(fd) + "." + MySettings.Default.HardSubtitleExtension);
+                                newFile = Path.Combine(Path.GetDirectoryName(moviepath), "SUBS-" + title + "-" + movie.Files.IndexOf(fd) + "." + MySettings.Default.HardSubtitleExtension);
                         }
                         else
                         {
                             // Soft subtitles fall back to the file name when there is no title.
-                            String titleStr = (string.IsNullOrEmpty(movie.MovieInfo.title)) ? fd.filename : movie.MovieInfo.title;
+                            String titleStr = (string.IsNullOrEmpty(title)) ? Path.GetFileName(fd.filename) : title;
                             newFile = Path.Combine(Path.GetDirectoryName(moviepath), "SUBS-" + titleStr + "-" + movie.Files.IndexOf(fd) + "." + MySettings.Default.SoftSubtitleExtension);
                         }
 
@@ -181,8 +185,7 @@ namespace ObriLor.Helpers
                                     movie.State == state_t.checking_files ||
                                     movie.State == state_t.downloading_metadata ||
                                     movie.State == state_t.downloading ||
-                                    movie.State == state_t.paused ||
-                                    movie.State == state_t.finished)
+                                    movie.State == state_t.paused)
                                 {
                                     FileLogger.Instance.Write(logg, "\nWaiting for download to complete for file: " + moviepath);
                                     logger.Warn("Waiting for download to complete for file: " + moviepath);
@@ -244,6 +247,7 @@ namespace ObriLor.Helpers
 
                                 logger.Error("[AddSubtitlesToMovie] error while attempting to add subtitles for:" + fd.filename + " " + e.Message);
                                 FileLogger.Instance.Write(logg, "\n[AddSubtitlesToMovie] error while attempting to add subtitles for:" + fd.filename + " " + e.Message);
+                                Thread.Sleep(60000);
                             }
                         }
                     }

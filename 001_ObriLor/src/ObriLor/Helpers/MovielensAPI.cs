@@ -87,10 +87,10 @@ namespace ObriLor.Helpers
 
         public bool SubmitMovieLenVote(string title,string  value)
         {
-            int movieLensId = GetMovieLensIdByTitle(title);
-            if (movieLensId == -1) return false;
             try
             {
+                int movieLensId = GetMovieLensIdByTitle(title);
+                if (movieLensId == -1) return false;
                 if (!webclient.IsConnected())
                      webclient.UploadValues(baseUrl + "/login", values); 
       
@@ -112,7 +112,7 @@ namespace ObriLor.Helpers
             if(!webclient.IsConnected())
                webclient.UploadValues(baseUrl+"/login", values); 
 
-            string url = baseUrl+"/search?action=newSearch&searchPhrase=" + title + "&view=print";
+            string url = baseUrl+"/search?action=newSearch&searchPhrase=" + Uri.EscapeDataString(title) + "&view=print";
 
             string pageHTML = webclient.DownloadString(url);
 
@@ -184,15 +184,15 @@ namespace ObriLor.Helpers
                    
                     HtmlAttribute movielensAtt = a.Attributes["href"];
 
-                    if (movielensAtt.Value.StartsWith("http://akas.imdb.com/title/"))
+                    if (movielensAtt != null && movielensAtt.Value.StartsWith("http://akas.imdb.com/title/"))
                     {
 
                         string matchingImdb = movielensAtt.Value.Split('/').ElementAt(4);
 
                         HtmlNode image = a.ParentNode.ParentNode.Descendants("img").FirstOrDefault();
 
-                        HtmlAttribute posterAtt = image.Attributes["alt"];
-                       string posterString = posterAtt.Value;
+                        HtmlAttribute posterAtt = image != null ? image.Attributes["alt"] : null;
+                       string posterString = posterAtt != null ? posterAtt.Value : null;
 
 
 

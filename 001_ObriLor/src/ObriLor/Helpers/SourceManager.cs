@@ -112,15 +112,15 @@ namespace ObriLor.Helpers
             {
                 logger.Info("Adding magnet for:" + name);
 
-                // {0} takes the info hash and {1} the display name; the tracker URLs are already
-                // percent-encoded so string.Format leaves them intact.
+                // {0} takes the info hash and {1} the URL-encoded display name; the tracker
+                // URLs are already percent-encoded so string.Format leaves them intact.
                 string ml = "magnet:?xt=urn:btih:{0}&dn={1}&tr=udp%3A%2F%2Ftracker.openbittorrent.com%3A80&tr=udp%3A%2F%2Ftracker.publicbt.com%3A80&tr=udp%3A%2F%2Ftracker.istole.it%3A6969&tr=udp%3A%2F%2Ftracker.ccc.de%3A80";
 
-                string formatted = string.Format(ml, hash, name);
+                string formatted = string.Format(ml, hash, HttpUtility.UrlEncode(name));
 
                 ObriLor.LibTorrent.Instance.AddMagnetLink(formatted);
 
-                return new KeyValuePair<bool, string>(false, "Added movie to queue: " + name);
+                return new KeyValuePair<bool, string>(true, "Added movie to queue: " + name);
             }
 
             logger.Info("Already loaded: " + name);

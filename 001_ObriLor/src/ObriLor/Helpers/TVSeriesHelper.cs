@@ -79,7 +79,8 @@ namespace ObriLor.Helpers
             var seriesName = updated.Name.Substring(0, mstch).Replace(".", " ");
             var shows = TraktApi.Instance.GetShowByFilename(seriesName).FirstOrDefault();
 
-            if (shows != null)
+            // A missing match and a match without a show both lead to the title-only fallback.
+            if (shows != null && shows.show != null)
             {
                 // The episode is looked up by the show's trakt id, not by name.
                 var episode = TraktApi.Instance.GetEpisodeBySeries(shows.show.ids.trakt, seasonsNumber, episodeNumber);

@@ -18,17 +18,19 @@ namespace ObriLor.Helpers
            
             try
             {
-                WebClient wc = new WebClient();
-                string datareceived = wc.DownloadString("http://www.service.example/Admin/TestPortForwarded?port=" + port);
-                if (datareceived != port.ToString())
+                using (WebClient wc = new WebClient())
                 {
-                    if (show)
-                        MessageBox.Show(datareceived);
-                    return false;
-                }
-                else
-                {
-                    return true;
+                    string datareceived = wc.DownloadString("http://www.service.example/Admin/TestPortForwarded?port=" + port);
+                    if (datareceived != port.ToString())
+                    {
+                        if (show)
+                            MessageBox.Show(datareceived);
+                        return false;
+                    }
+                    else
+                    {
+                        return true;
+                    }
                 }
             }
             catch (Exception e)

@@ -201,7 +201,7 @@ namespace ObriLor.Helpers
 
         public List<TraktSeason> GetShowByFilename(string filename)
         {
-            var request = GetRequest("/search?query=" + filename+"&type=show", true);
+            var request = GetRequest("/search?query=" + Uri.EscapeDataString(filename)+"&type=show", true);
 
             var response = client.Execute<List<TraktSeason>>(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK && response.Data != null)

@@ -54,10 +54,12 @@ namespace ObriLor.Helpers
         }
         private PatchType TestForUpdate()
         {
-            WebClient wc = new WebClient();
-            string canUpgrade = wc.DownloadString("http://www.updates.example/admin/check?version=" + CurrentVersion);
-            if (canUpgrade == "TRUE") { Debug("Patch exists for:" + CurrentVersion); return PatchType.Patch; }
-            else { Debug("No patch available:" + CurrentVersion); return PatchType.None; }
+            using (WebClient wc = new WebClient())
+            {
+                string canUpgrade = wc.DownloadString("https://www.updates.example/admin/check?version=" + CurrentVersion);
+                if (canUpgrade == "TRUE") { Debug("Patch exists for:" + CurrentVersion); return PatchType.Patch; }
+                else { Debug("No patch available:" + CurrentVersion); return PatchType.None; }
+            }
         }
 
         private void StartDownloadPatch()
@@ -66,11 +68,12 @@ namespace ObriLor.Helpers
             
             WebClient wc = new WebClient();
             wc.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(client_DownloadPatchCompleted);
-            wc.DownloadFileAsync(new Uri("http://www.updates.example/admin/patch?version=" + CurrentVersion), Path.Combine(Path.GetDirectoryName(CurrentExe), CurrentVersion + "-latest.patch"));
+            wc.DownloadFileAsync(new Uri("https://www.updates.example/admin/patch?version=" + CurrentVersion), Path.Combine(Path.GetDirectoryName(CurrentExe), CurrentVersion + "-latest.patch"));
 
         }
         void client_DownloadPatchCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled) { Debug("Patch download failed:" + (e.Error != null ? e.Error.Message : "cancelled")); return; }
             Debug("Patch download completed");
             CheckForPatches();
 

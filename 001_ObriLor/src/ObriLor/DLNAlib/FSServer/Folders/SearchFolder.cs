@@ -38,8 +38,8 @@ namespace ObriLor.DLNAlib.FSServer.Folders
                 var tmp = TheMovideDBapi.Instance.GetTopRated();
                 
 
-                // GetRange throws when fewer than 10 top-rated movies come back.
-                foreach(var m in tmp.GetRange(0,10))
+                // At most the first 10 top-rated movies are listed.
+                foreach(var m in tmp.Take(10))
                 {
                     var movieRes = new MovieResult(singlesearch, "movie:" + m.id, m.title, m);
                     singlesearch.childFolders.Add(movieRes);
@@ -49,10 +49,10 @@ namespace ObriLor.DLNAlib.FSServer.Folders
             }
             else
             {
-                // A letter search's parent is its id minus the last letter, so the parent search
-                // has to be in the cache already or the lookup throws.
+                // A letter search's parent is its id minus the last letter; a parent search that is
+                // not in the cache, for example after a restart, is built first.
                 var pid = id.Substring(0, id.Length - 1);
-                var parent = searches[pid];
+                var parent = searches.ContainsKey(pid) ? searches[pid] : (SearchFile)HandleSearchItem(pid, root);
                 
                 //NORMAL SEARCH
 
