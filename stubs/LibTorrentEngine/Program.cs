@@ -62,7 +62,8 @@ namespace LibTorrentEngine
 				ctx.Response.Close();
 				if (command == "shutdown") {
 					listener.Stop();
-					return 0;
+					// Exit at once: returning from Main now and then left the process running.
+					Environment.Exit(0);
 				}
 			}
 		}
