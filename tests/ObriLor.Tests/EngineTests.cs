@@ -190,7 +190,7 @@ namespace ObriLor.Tests
             var path = Path.Combine(movies, "Film.Three.2014", "Film.Three.mkv");
             Assert.Null(Signaler.Instance.TorrentDetailsByFilename(path));
             magnet.Files = new List<FileDetails> { new FileDetails { filename = "Film.Three.mkv" }, new FileDetails { filename = "Sample.mkv" } };
-            Program.RegisterTorrnetInLookups(magnet);
+            Program.RegisterTorrentInLookups(magnet);
             Assert.Same(magnet, Signaler.Instance.TorrentDetailsByFilename(path));
         }
 

@@ -51,7 +51,7 @@ namespace ObriLor
         Timer timerLicense;
         private System.Windows.Forms.NotifyIcon notifIcon;
         private DateTime lastRefresh = DateTime.Now;       
-        static Mutex mutextRefresh = new Mutex();
+        static Mutex mutexRefresh = new Mutex();
         static DralaFen.SimpleDlna.Utilities.Logging logger = new DralaFen.SimpleDlna.Utilities.Logging();       
         private bool StartupCompleted = false;
         private bool _fitted = false;
@@ -469,7 +469,7 @@ namespace ObriLor
             }
             // The static mutex lets only one refresh run at a time when timer ticks overlap. It is
             // released in finally, so an error in the refresh is logged and frees it.
-            mutextRefresh.WaitOne();
+            mutexRefresh.WaitOne();
             try
             {
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -491,7 +491,7 @@ namespace ObriLor
             }
             finally
             {
-                mutextRefresh.ReleaseMutex();
+                mutexRefresh.ReleaseMutex();
             }
             // lastRefresh is set after the work finishes, so the spacing check counts from the end
             // of the last refresh.
@@ -501,42 +501,42 @@ namespace ObriLor
 
                
 
-        private void SourceToolTipOpening(object sender, ToolTipEventArgs eve)
+        private void SourceToolTipOpening(object sender, ToolTipEventArgs e)
         {            
-            DataRow column = (DataRow)sender;
-            if (column.DataContext == null)
+            DataRow row = (DataRow)sender;
+            if (row.DataContext == null)
             {
                 return;
             }
-            Type t = column.DataContext.GetType();
+            Type t = row.DataContext.GetType();
             if (t == typeof(Movie))
             {
                 System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["RottenTomatoesToolTip"];
-                column.ToolTip = toolTip;
+                row.ToolTip = toolTip;
             }
 
             if (t == typeof(ObriLor.Helpers.ThePirateBayAPI.TPBInfo))
             {
                 System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TPBToolTip"];
-                column.ToolTip = toolTip;
+                row.ToolTip = toolTip;
             }
 
             if (t == typeof(TraktApi.TraktMovie))
             {
-                System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TraktToopltip"];
-                column.ToolTip = toolTip;
+                System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TraktToolTip"];
+                row.ToolTip = toolTip;
             }
 
             if (t == typeof(TraktApi.TraktShow))
             {
-                System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TraktToopltip"];
-                column.ToolTip = toolTip;
+                System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TraktToolTip"];
+                row.ToolTip = toolTip;
             }
 
             if (t == typeof(TheMovieDbInfo))
             {
                 System.Windows.Controls.ToolTip toolTip = (System.Windows.Controls.ToolTip)Application.Current.Resources["TheMovieDBToolTip"];
-                column.ToolTip = toolTip;
+                row.ToolTip = toolTip;
             }
         }
 
@@ -571,7 +571,7 @@ namespace ObriLor
                         // status is copied.
                         if (updated.Files.Count != currentStatus.Files.Count)
                         {
-                            Program.RegisterTorrnetInLookups(updated);
+                            Program.RegisterTorrentInLookups(updated);
                         }
                         this.Dispatcher.Invoke(new Action(() =>
                         {
@@ -650,9 +650,9 @@ namespace ObriLor
         /// marker. For example, "Some.Film.2012.720p.x264" becomes "Some Film " after periods turn
         /// into spaces and everything from "2012" on is dropped.
         /// </summary>
-        private static string GetTitleFromFilename(string updated)
+        private static string GetTitleFromFilename(string filename)
         {
-            var periods = updated.Replace(".", " ");
+            var periods = filename.Replace(".", " ");
             // A year in parentheses and everything after it is removed before the bare four-digit
             // rule. Any remaining bracketed or parenthesised text is removed after that.
             var s1 = Regex.Replace(periods, @"\(\d\d\d\d\).*", "");
@@ -727,7 +727,7 @@ namespace ObriLor
         /// Returns the selected torrent's InfoHash. It returns null when nothing is selected or the
         /// selection is not a TorrentStatus.
         /// </summary>
-        private string GetManagerFromCurrentRow()
+        private string GetInfoHashFromCurrentRow()
         {
             try
             {
@@ -752,11 +752,11 @@ namespace ObriLor
 
         private void mnuOpenFolder_Click_1(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
                 string dlFolder = MySettings.Default.MoviesFolder;
-                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == mgr);
+                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == hash);
                 if (ts == null)
                 {
                     return;
@@ -786,10 +786,10 @@ namespace ObriLor
 
         private void mnuDownloadSubtitles(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
-                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == mgr);
+                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == hash);
                 if (ts == null)
                 {
                     return;
@@ -804,11 +804,11 @@ namespace ObriLor
         private void mnuOpenInBrowser(object sender, RoutedEventArgs e)
         {
             string url = "http://" + Program.LocalHostPort();
-            string mgr = GetManagerFromCurrentRow();
+            string hash = GetInfoHashFromCurrentRow();
 
-            if (mgr != null)
+            if (hash != null)
             {
-                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == mgr);
+                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == hash);
                 string dlFolder = MySettings.Default.MoviesFolder;
                 if (ts == null)
                 {
@@ -838,10 +838,10 @@ namespace ObriLor
         
         private void mnuStart_Click_1(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();            
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();            
+            if (hash != null)
             {
-                LibTorrent.Instance.StartTorrent(mgr);
+                LibTorrent.Instance.StartTorrent(hash);
 
             }
         }
@@ -863,17 +863,17 @@ namespace ObriLor
         {
             try
             {
-                string mgr = GetManagerFromCurrentRow();
-                if (mgr != null)
+                string hash = GetInfoHashFromCurrentRow();
+                if (hash != null)
                 {
                     //first remove from list
-                    var movie = Program.Movies.Where(n => n.InfoHash == mgr).FirstOrDefault();
+                    var movie = Program.Movies.Where(n => n.InfoHash == hash).FirstOrDefault();
                     try
                     {
                         
                         Program.Movies.Remove(Program.Movies.Where(n => n.InfoHash == movie.InfoHash).First());
                         SaveAllMovies();
-                        LibTorrent.Instance.RemoveTorrent(mgr);
+                        LibTorrent.Instance.RemoveTorrent(hash);
                         ObriLor.Helpers.FileSystemHandler.DeleteTorrentFiles(movie);
                         logger.Info("Removed: " + movie.Name);
                     }
@@ -924,10 +924,10 @@ namespace ObriLor
 
         private void mnuPause_Click_1(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
-                LibTorrent.Instance.PauseTorrent(mgr);
+                LibTorrent.Instance.PauseTorrent(hash);
             }
         }
 
@@ -938,17 +938,17 @@ namespace ObriLor
         /// </summary>
         private void mnuSearchSub_Click(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
                 this.Cursor = Cursors.Wait;
                 StackPanel menu = (StackPanel)((Button)sender).Parent;
                 TextBox textBox = (TextBox)menu.Children[1];
 
                 CultureInfo ci = CultureInfo.InstalledUICulture;
-                List<SearchSubtitleResult> SearchResults = OpenSubtitlesAPI.Instance.SearchSubtitleByQuery((TorrentStatus)gridTorrents.SelectedItem, textBox.Text)
+                List<SearchSubtitleResult> searchResults = OpenSubtitlesAPI.Instance.SearchSubtitleByQuery((TorrentStatus)gridTorrents.SelectedItem, textBox.Text)
                     .Where(s =>s.SubLanguageID == ci.ThreeLetterISOLanguageName || s.LanguageName == MySettings.Default.SubtitleLanguage).ToList();
-                if (SearchResults.Count == 0)
+                if (searchResults.Count == 0)
                 {
                     myPopupTitles.IsOpen = true;
                     myPopupTextTitles.Text = "Could not find subtitles for: " + textBox.Text;
@@ -959,7 +959,7 @@ namespace ObriLor
                     ComboBox subList = (ComboBox)((StackPanel)menu.Parent).FindName("subList");
                     StackPanel subListPanel = (StackPanel)((StackPanel)menu.Parent).FindName("subListPanel");
                     subListPanel.Visibility = Visibility.Visible;
-                    subList.ItemsSource = SearchResults;
+                    subList.ItemsSource = searchResults;
                 }
 
                 this.Cursor = Cursors.Arrow;
@@ -971,8 +971,8 @@ namespace ObriLor
         /// </summary>
         private void mnuSearchSub_Focus(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
                 TextBox textBox = (TextBox)sender;
                 if (textBox.Text.Length == 0)
@@ -984,8 +984,8 @@ namespace ObriLor
 
         private void mnuDownloadSub_Click(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
                 StackPanel menu = (StackPanel)((Button)sender).Parent;
                 ComboBox subList = (ComboBox)((StackPanel)menu.Parent).FindName("subList");
@@ -993,10 +993,10 @@ namespace ObriLor
 
                 if (subList.SelectedItem == null) return;
 
-                SearchSubtitleResult _SearchResult = (SearchSubtitleResult)subList.SelectedItem;
-                OpenSubtitlesAPI.Instance.DownloadSubtitleByResult((TorrentStatus)gridTorrents.SelectedItem, _SearchResult);
+                SearchSubtitleResult searchResult = (SearchSubtitleResult)subList.SelectedItem;
+                OpenSubtitlesAPI.Instance.DownloadSubtitleByResult((TorrentStatus)gridTorrents.SelectedItem, searchResult);
                 myPopupTitles.IsOpen = true;
-                myPopupTextTitles.Text = "Downloaded: " + _SearchResult.SubFileName;
+                myPopupTextTitles.Text = "Downloaded: " + searchResult.SubFileName;
                 myPopupTitles.PlacementTarget = this.window;
 
                 subListPanel.Visibility = Visibility.Hidden;
@@ -1009,10 +1009,10 @@ namespace ObriLor
         /// </summary>
         private void mnuResume_Click_1(object sender, RoutedEventArgs e)
         {
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
-                LibTorrent.Instance.ResumeTorrent(mgr);
+                LibTorrent.Instance.ResumeTorrent(hash);
                 var row = (TorrentStatus)gridTorrents.SelectedItem;
                 row.ManuallyResumed = true;
 
@@ -1029,8 +1029,8 @@ namespace ObriLor
             {
                 burnSubtitle = false;               
             }
-            string mgr = GetManagerFromCurrentRow();
-            if (mgr != null)
+            string hash = GetInfoHashFromCurrentRow();
+            if (hash != null)
             {
                 //kick dl to address position issue                
                 var row = (TorrentStatus)gridTorrents.SelectedItem;
@@ -1043,7 +1043,7 @@ namespace ObriLor
                 logger.Info("Resuming file download, burning subtitles will begin when download is complete");
                 // The torrent is resumed and marked as manually resumed, so PauseBufferedTorrents
                 // leaves it downloading until the subtitle step can run.
-                LibTorrent.Instance.ResumeTorrent(mgr);                                    
+                LibTorrent.Instance.ResumeTorrent(hash);                                    
                 row.ManuallyResumed = true;
                 Task.Factory.StartNew(() =>
                     {
@@ -1378,17 +1378,17 @@ namespace ObriLor
         private void window_Loaded_1(object sender, RoutedEventArgs e)
         {  
             BackgroundWorker bg = new BackgroundWorker();
-            string image1url = string.Empty;
+            string imageUrl = string.Empty;
             bg.DoWork += delegate(object o, DoWorkEventArgs ea)
             {
                 try
                 {
                      UpgradeManager.Instance.CheckForUpdates();
-                     image1url = TheMovideDBapi.Instance.GetPopularImage();
+                     imageUrl = TheMovideDBapi.Instance.GetPopularImage();
                 }
-                catch (Exception eob)
+                catch (Exception ex)
                 {
-                    logger.Error("Error checking for dates:" + eob.Message);
+                    logger.Error("Error checking for dates:" + ex.Message);
                 }  
             };
             bg.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs ea)
@@ -1396,9 +1396,9 @@ namespace ObriLor
                 try
                 {
                     BusyPlaylistGrid.IsBusy = false;
-                    if (image1url != string.Empty)
+                    if (imageUrl != string.Empty)
                     {
-                        gridPlaylist.Background = new ImageBrush(new BitmapImage(new Uri(image1url, UriKind.Absolute)));                    
+                        gridPlaylist.Background = new ImageBrush(new BitmapImage(new Uri(imageUrl, UriKind.Absolute)));                    
                     }
                     //combo stuff
                     listSources.SelectedIndex = 3;
@@ -1471,16 +1471,16 @@ namespace ObriLor
             {
                 foreach (Object movie in gridPlaylist.Items)
                 {
-                    DataRow obContainer = gridPlaylist.GetContainerFromItem(movie) as DataRow;
-                    if (obContainer != null)
+                    DataRow row = gridPlaylist.GetContainerFromItem(movie) as DataRow;
+                    if (row != null)
                     {
                         if (hideRows)
                         {
-                            obContainer.Visibility = Visibility.Hidden;
+                            row.Visibility = Visibility.Hidden;
                         }
                         else
                         {
-                            obContainer.Visibility = Visibility.Visible;
+                            row.Visibility = Visibility.Visible;
                         }
                     }
 
@@ -1514,8 +1514,8 @@ namespace ObriLor
             // replaces the one from the playlist selection.
             if (sender.GetType() == typeof(System.Windows.Controls.Button) && (string)((System.Windows.Controls.Button)sender).Tag=="1")
             {
-                ThePirateBayAPI.TPBInfo obTPBIInfo = (ThePirateBayAPI.TPBInfo)gridSimilar.SelectedItem;
-                magnet = obTPBIInfo.magnet;
+                ThePirateBayAPI.TPBInfo tpbInfo = (ThePirateBayAPI.TPBInfo)gridSimilar.SelectedItem;
+                magnet = tpbInfo.magnet;
             }
             BackgroundWorker bg = new BackgroundWorker();            
             res = new KeyValuePair<bool, string>(true, "");
@@ -1701,12 +1701,12 @@ namespace ObriLor
                     OperatingSystem osInfo = System.Environment.OSVersion;
                     if (osInfo.Version.Major == 5)
                     {
-                         WinXPSP2FireWall myFirewall1 = new WinXPSP2FireWall();
-                         myFirewall1.Initialize();
-                         myFirewall1.RemoveApplication(appExe);
-                         myFirewall1.AddApplication(appExe, appName);
-                         myFirewall1.RemoveApplication(libExe);
-                         myFirewall1.AddApplication(libExe, "libtorrent");                 
+                         WinXPSP2FireWall firewall = new WinXPSP2FireWall();
+                         firewall.Initialize();
+                         firewall.RemoveApplication(appExe);
+                         firewall.AddApplication(appExe, appName);
+                         firewall.RemoveApplication(libExe);
+                         firewall.AddApplication(libExe, "libtorrent");                 
                     }
                     else if (osInfo.Version.Major >= 6 && FirewallHelper.Instance.IsFirewallInstalled && FirewallHelper.Instance.IsFirewallEnabled)
                     {
@@ -1791,10 +1791,10 @@ namespace ObriLor
         /// </summary>
         private void menuSendTo_Opening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
-            var mnu = (sender as System.Windows.FrameworkElement);
-            var mnu1 = mnu.ContextMenu;
+            var row = (sender as System.Windows.FrameworkElement);
+            var contextMenu = row.ContextMenu;
             System.Windows.Controls.MenuItem menuParent = null;
-            foreach (var parentItem in mnu1.Items)
+            foreach (var parentItem in contextMenu.Items)
             {
                 if ((parentItem as System.Windows.Controls.MenuItem).Name == "mnuSendTo")
                 {
@@ -1844,11 +1844,11 @@ namespace ObriLor
             string deviceName = (sender as System.Windows.Controls.MenuItem).Header.ToString();
 
             var url = "http://" + Program.LocalHostPort();
-            string mgr = GetManagerFromCurrentRow();
+            string hash = GetInfoHashFromCurrentRow();
             
-            if (mgr != null)
+            if (hash != null)
             {
-                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == mgr);
+                TorrentStatus ts = Program.Movies.FirstOrDefault(n => n.InfoHash == hash);
                 if (ts == null)
                 {
                     return;

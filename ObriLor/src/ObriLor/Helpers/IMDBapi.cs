@@ -65,16 +65,16 @@ namespace ObriLor.Helpers
                 resp.ContentType = "application/json";
             };
 
-            IRestResponse<IMDBquery> response2 = client.Execute<IMDBquery>(request);
+            IRestResponse<IMDBquery> response = client.Execute<IMDBquery>(request);
             // Any status other than 200 gives null rather than an empty list, so callers must
             // check for null.
-            if (response2.StatusCode != HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
                 return null;
 
             // The reply is JSONP. The prefix and the closing "})" are stripped so plain JSON
             // remains. For "Star Wars" the prefix removed is "imdb$star_wars(".
             string start = "imdb$" + substring.Replace(" ", "_").ToLower() + "(";
-            string json = response2.Content.Replace(start, "");
+            string json = response.Content.Replace(start, "");
             json = json.Replace("})", "}");
 
             IMDBquery res = JsonConvert.DeserializeObject<IMDBquery>(json);

@@ -73,10 +73,10 @@ namespace ObriLor.Helpers
         {
             // The ordinal index of the first occurrence of matched marks where the series name
             // ends.
-            var mstch = updated.Name.IndexOf(matched);
+            var seriesNameEnd = updated.Name.IndexOf(matched);
 
             // Dots become spaces so "My.Show.S01E02" is searched as "My Show ".
-            var seriesName = updated.Name.Substring(0, mstch).Replace(".", " ");
+            var seriesName = updated.Name.Substring(0, seriesNameEnd).Replace(".", " ");
             var shows = TraktApi.Instance.GetShowByFilename(seriesName).FirstOrDefault();
 
             // A missing match and a match without a show both lead to the title-only fallback.

@@ -212,9 +212,9 @@ namespace ObriLor.Helpers
             return new List<TraktSeason>();
         }
 
-        public TraktEpisode GetEpisodeBySeries(int tvdbId, int season, int episode)
+        public TraktEpisode GetEpisodeBySeries(int traktId, int season, int episode)
         {
-            var request = GetRequest("/shows/" + tvdbId + "/seasons/" + season + "/episodes/" + episode, false);
+            var request = GetRequest("/shows/" + traktId + "/seasons/" + season + "/episodes/" + episode, false);
 
             var response = client.Execute<TraktEpisode>(request);
             if (response.StatusCode == System.Net.HttpStatusCode.OK && response.Data != null)

@@ -13,11 +13,11 @@ namespace ObriLor.Helpers
 
         public bool IsConnected()
         {
-            CookieCollection req1Cookies = CookieContainer.GetCookies(new Uri("http://classic.movielens.org"));
+            CookieCollection cookies = CookieContainer.GetCookies(new Uri("http://classic.movielens.org"));
             // This counts as logged in only if the first cookie for that host is unexpired and at
             // most ten minutes old.
-            if (req1Cookies.Count > 0 && !req1Cookies[0].Expired)
-                return (DateTime.Now - req1Cookies[0].TimeStamp).TotalMinutes <= 10;
+            if (cookies.Count > 0 && !cookies[0].Expired)
+                return (DateTime.Now - cookies[0].TimeStamp).TotalMinutes <= 10;
             else
                 return false;
         }

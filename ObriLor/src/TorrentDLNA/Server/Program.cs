@@ -42,11 +42,11 @@ namespace TorrentDLNA.Server
 			if(e.ListChangedType == ListChangedType.ItemAdded)
 			{
 				var tor=Movies.ElementAt(e.NewIndex);
-				RegisterTorrnetInLookups(tor);
+				RegisterTorrentInLookups(tor);
 			}
 		}
 
-		public static void RegisterTorrnetInLookups(TorrentStatus tor)
+		public static void RegisterTorrentInLookups(TorrentStatus tor)
 		{
 			string key;
 			foreach(var d in tor.Files)

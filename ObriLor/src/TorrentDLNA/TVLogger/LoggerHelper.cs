@@ -12,10 +12,10 @@ namespace TorrentDLNA.TVLogger
     public class NotifyAppender : log4net.Appender.AppenderSkeleton
     {
         /// <summary>
-        /// Signature matches DelegateMethod so Append can marshal a logging event onto the UI
+        /// Signature matches AddEvent so Append can marshal a logging event onto the UI
         /// dispatcher.
         /// </summary>
-        public delegate void MyDelegate(log4net.Core.LoggingEvent loggingEvent);
+        public delegate void AddEventDelegate(log4net.Core.LoggingEvent loggingEvent);
         Dispatcher mainDispatcher;
 
         public NotifyAppender Appender
@@ -52,10 +52,10 @@ namespace TorrentDLNA.TVLogger
         {
             // Log4net may call Append from any thread; the event list is touched only on the
             // dispatcher thread, queued without waiting.
-            mainDispatcher.BeginInvoke(new MyDelegate(DelegateMethod), loggingEvent);
+            mainDispatcher.BeginInvoke(new AddEventDelegate(AddEvent), loggingEvent);
         }
 
-        public void DelegateMethod(log4net.Core.LoggingEvent loggingEvent)
+        public void AddEvent(log4net.Core.LoggingEvent loggingEvent)
         {
             // Caps the event list: once it holds more than 1000 entries, the oldest 500 are
             // dropped before the new one is added, e.g. 1001 becomes 501 plus the new event.
