@@ -1116,7 +1116,7 @@ namespace ObriLor
             {
                 foreach (Column column in this.gridTorrents.Columns)
                 {
-                    double idealWidthOfDataInRow = ((Row)row).Cells[column.FieldName].GetFittedWidth();
+                    double idealWidthOfDataInRow = row.Cells[column.FieldName].GetFittedWidth();
                     double actualWidthInDataGrid = column.GetFittedWidth();
                     column.Width = new ColumnWidth(Math.Max(idealWidthOfDataInRow, actualWidthInDataGrid) + 2);
                 }
@@ -1143,7 +1143,7 @@ namespace ObriLor
                         {
                             // The streamed-file check compares file names only, without the
                             // folder, with the signaler's current file name.
-                            if (buffered > (decimal)MySettings.Default.PercentToCache && movie.Files.FirstOrDefault(s => Path.GetFileName(s.filename) == TorrentDLNA.Signal.Signaler.Instance.CurrentFileName) == null &&
+                            if (buffered > MySettings.Default.PercentToCache && movie.Files.FirstOrDefault(s => Path.GetFileName(s.filename) == TorrentDLNA.Signal.Signaler.Instance.CurrentFileName) == null &&
                                 !movie.Paused && movie.State == ObriLor.Torrents.state_t.downloading && !movie.ManuallyResumed)
                             {
                                 LibTorrent.Instance.PauseTorrent(movie.InfoHash);

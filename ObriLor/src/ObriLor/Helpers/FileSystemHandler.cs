@@ -69,7 +69,7 @@ namespace ObriLor.Helpers
                 {
                     // Groups.Count includes group 0, so a value over 1 means the pattern captured
                     // a number.
-                    if ((regex.Groups.Count > 1))
+                    if (regex.Groups.Count > 1)
                     {
                         season = Convert.ToInt32(regex.Groups[1].ToString());
                     }
@@ -119,7 +119,7 @@ namespace ObriLor.Helpers
         public static void DeleteUnwantedFiles(object state)
         {
             String movfolder = MySettings.Default.MoviesFolder;
-            if ((Program.Movies == null))
+            if (Program.Movies == null)
             {
                 return;
             }

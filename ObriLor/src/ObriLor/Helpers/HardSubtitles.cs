@@ -46,8 +46,7 @@ namespace ObriLor.Helpers
                 String value = prop.FormatForDisplay(Microsoft.WindowsAPICodePack.Shell.PropertySystem.PropertyDescriptionFormatOptions.None);
                 try
                 {
-                    TimeSpan ts = TimeSpan.Parse(value);
-                    return ts;
+                    return TimeSpan.Parse(value);
                 }
                 catch (FormatException)
                 {

@@ -226,8 +226,7 @@ namespace ObriLor.Helpers
                     // Unlike the TMDB branch, the genre index is not offset, so genre lookup uses
                     // the full selector index against typesMovielens.
                     default://GENRES
-                        List<string> genres__ = SourceManager.Instance.typesMovielens.ToList<string>();
-                        string g = genres__[listType_SelectedIndex];
+                        string g = SourceManager.Instance.typesMovielens[listType_SelectedIndex];
                         resM = MovielensAPI.Instance.SearchByGenre(g);
                         break;
                 }
@@ -363,12 +362,12 @@ namespace ObriLor.Helpers
                 // Trakt entries take their id from the TMDB id and need images.poster set. Movies
                 // use the medium poster and shows use the thumb.
                 if (resM != null)
-                    return resM.Select(s => new TheMovieDbInfo() { title = s.title, id = Convert.ToInt32(s.ids.tmdb), backdrop_path = s.images.poster.medium }).ToList<TheMovieDbInfo>();
+                    return resM.Select(s => new TheMovieDbInfo() { title = s.title, id = s.ids.tmdb, backdrop_path = s.images.poster.medium }).ToList<TheMovieDbInfo>();
 
                 // When neither list is set (index outside 0..3), control drops out of the if-chain
                 // to the empty list at the end.
                 if (resS != null)
-                    return resS.Select(s => new TheMovieDbInfo() { title = s.title, id = Convert.ToInt32(s.ids.tmdb), backdrop_path = s.images.poster.thumb }).ToList<TheMovieDbInfo>();
+                    return resS.Select(s => new TheMovieDbInfo() { title = s.title, id = s.ids.tmdb, backdrop_path = s.images.poster.thumb }).ToList<TheMovieDbInfo>();
             }
 
             //IMDB
@@ -442,10 +441,9 @@ namespace ObriLor.Helpers
                         resM = MovielensAPI.Instance.GetNewDVD();
                         break;
                     default://GENRES
-                        List<string> genres__ = SourceManager.Instance.typesMovielens.ToList<string>();
                         // The index is used unshifted here too, so index 8 reads the ninth entry
                         // of typesMovielens.
-                        string g = genres__[listType];
+                        string g = SourceManager.Instance.typesMovielens[listType];
                         resM = MovielensAPI.Instance.SearchByGenre(g);
                         break;
                 }

@@ -26,8 +26,6 @@ namespace ObriLor.Helpers
             var show = shows != null ? shows.show : null;
             if (show != null)
             {
-                // The ids go through Convert.ToInt32, so a missing tmdb or tvdb id becomes 0 and
-                // an id that is not numeric throws.
                 var info = new TheMovieDbInfo()
                 {
                     backdrop_path = show.images.fanart.medium,
@@ -35,7 +33,7 @@ namespace ObriLor.Helpers
                     {
                         adult = false,
                         backdrop_path = show.images.poster.medium,
-                        id = System.Convert.ToInt32(show.ids.tmdb),
+                        id = show.ids.tmdb,
                         imdb_id = show.ids.imdb,
                         original_title = updated.Name,
                         overview = show.overview,
@@ -44,7 +42,7 @@ namespace ObriLor.Helpers
                         tagline = show.overview,
                         title = show.title + " S" + seasonsNumber.ToString("00"),
                     },
-                    id = System.Convert.ToInt32(show.ids.tvdb),
+                    id = show.ids.tvdb,
                     original_title = updated.Name,
                     poster_path = show.images.poster.medium,
                     release_date = show.year.ToString(),
@@ -94,7 +92,7 @@ namespace ObriLor.Helpers
                             adult = false,
                             backdrop_path = episode.episode.images.poster.thumb,
                             homepage = episode.episode.url,
-                            id = System.Convert.ToInt32(episode.episode.tvdb_id),
+                            id = episode.episode.tvdb_id,
                             imdb_id = episode.episode.imdb_id,
                             original_title = updated.Name,
                             overview = episode.episode.overview,
@@ -102,7 +100,7 @@ namespace ObriLor.Helpers
                             release_date = episode.episode.first_aired_iso,
                             title = shows.show.title + " S" + seasonsNumber.ToString("00") + "E" + episodeNumber.ToString("00") + " " + episode.episode.title,
                         },
-                        id = System.Convert.ToInt32(shows.show.ids.tvdb),
+                        id = shows.show.ids.tvdb,
                         original_title = updated.Name,
                         poster_path = episode.episode.images.poster.thumb,
                         release_date = episode.episode.first_aired_iso,
@@ -120,7 +118,7 @@ namespace ObriLor.Helpers
                     {
                         adult = false,
                         backdrop_path = shows.show.images.poster.medium,
-                        id = System.Convert.ToInt32(shows.show.ids.tmdb),
+                        id = shows.show.ids.tmdb,
                         imdb_id = shows.show.ids.imdb,
                         original_title = updated.Name,
                         overview = shows.show.overview,
@@ -129,7 +127,7 @@ namespace ObriLor.Helpers
                         tagline = shows.show.overview,
                         title = shows.show.title + " S" + seasonsNumber.ToString("00") + "E" + episodeNumber.ToString("00"),
                     },
-                    id = System.Convert.ToInt32(shows.show.ids.tvdb),
+                    id = shows.show.ids.tvdb,
                     original_title = updated.Name,
                     poster_path = shows.show.images.poster.medium,
                     release_date = shows.show.year.ToString(),

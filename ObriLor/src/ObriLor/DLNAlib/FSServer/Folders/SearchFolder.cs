@@ -26,7 +26,7 @@ namespace ObriLor.DLNAlib.FSServer.Folders
             }
             if (searches.ContainsKey(id))
             {
-                return searches[id] as IMediaItem;
+                return searches[id];
             }
             // Removes the 7-character "search:" prefix, for example "search:AB" gives the term
             // "AB".
@@ -73,7 +73,7 @@ namespace ObriLor.DLNAlib.FSServer.Folders
             if (searches.Count < 10)
             {
                 //ATTACH A,B,C...
-                var chars = new List<Char>("ABCDEFGHIJKLMNOPQRSTUVWXYZ").ToList();
+                var chars = new List<Char>("ABCDEFGHIJKLMNOPQRSTUVWXYZ");
                 foreach (var c in chars)
                 {
                     // Each child appends one letter to both id and term, for example "search:A"
@@ -94,7 +94,7 @@ namespace ObriLor.DLNAlib.FSServer.Folders
 
             if (moviescache.ContainsKey(id))
             {
-                return moviescache[id] as IMediaItem;
+                return moviescache[id];
             }
 
             // When a movie is not cached it is looked up directly, and that result is not added to
