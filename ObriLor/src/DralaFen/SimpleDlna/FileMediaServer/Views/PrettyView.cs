@@ -81,19 +81,19 @@ namespace DralaFen.SimpleDlna.FileMediaServer.Views
             var title = GetMovieTitleFromFolderName(folder.Title, Server.Movies);
 
             // The renamed folder keeps the old folder's id.
-            var origFolder = (folder as VirtualFolder).GetId();
+            var folderId = (folder as VirtualFolder).GetId();
 
             //We then add the changed folder to the root folder
-            VirtualFolder n0 = new VirtualFolder(Server, r, title, origFolder);
+            VirtualFolder titleFolder = new VirtualFolder(Server, r, title, folderId);
 
 
             foreach (var file in folder.ChildItems.ToList()) {
-            n0.AddFile(file as BaseFile);
+            titleFolder.AddFile(file as BaseFile);
             }
-            foreach (var file in folder.ChildFolders.ToList()) {
-                n0.AdoptFolder(file as BaseFolder);
+            foreach (var subFolder in folder.ChildFolders.ToList()) {
+                titleFolder.AdoptFolder(subFolder as BaseFolder);
             }
-            r.AdoptFolder(n0);
+            r.AdoptFolder(titleFolder);
             r.ReleaseFolder(folder as BaseFolder);
       }
 

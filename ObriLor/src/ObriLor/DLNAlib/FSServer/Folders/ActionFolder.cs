@@ -39,9 +39,9 @@ namespace ObriLor.DLNAlib.FSServer.Folders
                 //find movie
                 if (!SearchFolder.moviescache.ContainsKey("movie:" + split[2]))
                 {
-                    var mC = new Files.MovieCover("http://images.example/Fail.jpg", "failicon");
-                    Program.dlnaFileServer.AddFileToServerList("failicon", mC);
-                    return mC;
+                    var failCover = new Files.MovieCover("http://images.example/Fail.jpg", "failicon");
+                    Program.dlnaFileServer.AddFileToServerList("failicon", failCover);
+                    return failCover;
                 }
                 var m = SearchFolder.moviescache["movie:" + split[2]].MovieInfo;
                 if (m == null)
@@ -49,9 +49,9 @@ namespace ObriLor.DLNAlib.FSServer.Folders
                     throw new Exception("couldn't find movie by id " + split[2]);
                 }
                 // A cached movie with info gets its poster as cover, registered under the action's id.
-                var mC2 = new Files.MovieCover(m.poster_path, id);
-                Program.dlnaFileServer.AddFileToServerList(id, mC2);
-                return mC2;
+                var cover = new Files.MovieCover(m.poster_path, id);
+                Program.dlnaFileServer.AddFileToServerList(id, cover);
+                return cover;
 
             }
         }
